@@ -10,7 +10,6 @@ namespace GISApp
 {
     public partial class App : Application
     {
-        public static string backup_dir;
         public static DateTime ConvertToDateTime(object obj)
         {
             DateTime dt = DateTime.MinValue;

@@ -1,4 +1,3 @@
-using GISApp.Services;
 using Microsoft.AppCenter.Crashes;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -10,17 +9,5 @@ namespace GISApp
     {
         public static string backup_dir = "Backup";
         public static int MaxCacheZoom = 17;
-        /// <summary>
-        /// Null until map layers are loaded; check before use.
-        /// </summary>
-        public static System.Xml.XmlDocument layersdoc = null;
-        public static System.Xml.XmlNodeList layers = null;
-        private static bool IsSenden = false;
-
-        public App()
-        {
-            // Must run first so the resources declared in XAML exist.
-            InitializeComponent();
-        }
     }
 }

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using GISApp.DS_Customs;
 using System.Linq;
 using System.Threading.Tasks;
 using System.IO.Compression;

@@ -9,6 +9,8 @@ using Xamarin.Forms.Xaml;
 
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using Element = iTextSharp.text.Element;
+using Rectangle = iTextSharp.text.Rectangle;
 
 using Acr.UserDialogs;
 

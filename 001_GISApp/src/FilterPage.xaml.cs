@@ -452,10 +452,10 @@ namespace GISApp
                                                 {
                                                     if (xdate1.Name == xpicker.Name)
                                                     {
-                                                        // The date is saved as the picker's display text in
-                                                        // "dd.MM.yyyy" format. On load it is read back
-                                                        // through App.ConvertStringToDate, so both sides
-                                                        // must agree on that format.
+                                                        // The date is saved as the picker's Text, yyyyMMdd
+                                                        // (not its "dd.MM.yyyy" display format). On load it
+                                                        // is read back through App.ConvertStringToDate, so
+                                                        // both sides must agree on that format.
                                                         y[j].SelectSingleNode("FILTER_VALUE").InnerText = ((string)xpicker.SelectedItem) + ";" + xdate1.Text + ";";
 
                                                         foreach (MyDatePicker xdate2 in datepickers2)

@@ -3,7 +3,6 @@ using ZXing.Net.Mobile.Forms;
 
 namespace GISApp
 {
-	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("LoginPage.xaml")]
 	public partial class LoginPage : global::Xamarin.Forms.ContentPage
 	{
 		global::Xamarin.Forms.ToolbarItem itemServer;
@@ -105,7 +104,7 @@ namespace GISApp
 
 		async void buttonLink_Clicked(object sender, System.EventArgs e)
 		{
-			await Navigation.PushAsync(new RegisterPage("http://trial.example"));
+			await Navigation.PushAsync(new FeatureInfoPage("http://trial.example"));
 		}
 
 		ZXing.Mobile.CameraResolution HandleCameraResolutionSelectorDelegate(System.Collections.Generic.List<ZXing.Mobile.CameraResolution> availableResolutions)

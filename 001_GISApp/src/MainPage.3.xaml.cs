@@ -454,61 +454,30 @@ namespace GISApp
                                     // cancelled run.
                                     cancel = false;
                                     // The timer callback returns false, so this body runs once; it
-                                    // only hops onto the main thread to start the download loop
+                                    // only hops onto the main thread to start the download
                                     // after the progress page has been pushed below.
                                     Device.StartTimer(TimeSpan.FromMilliseconds(100), () =>
                                     {
                                         Device.BeginInvokeOnMainThread(async () =>
                                         {
-                                            // Each DownloadTiles call advances the shared count
-                                            // and proc fields that the progress timer in
-                                            // InputStamm reads; the loop ends only when cancel is
-                                            // set or the user declines to continue after a failed
-                                            // layer.
-                                            while (!cancel)
-                                            {
-                                                // A false result means a layer could not be loaded;
-                                                // confirming keeps looping and skips that layer,
-                                                // declining breaks out with proc still below count,
-                                                // so the cache is not activated.
-                                                if (App.customMap.DownloadTiles(cachename, out count, out proc) == false)
-                                                {
-                                                    if (await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("Layer konnte nicht geladen werden! Wollen die ohne diesen Layer weitermachen?", null, "Ok", "Abbrechen") == true)
-                                                    {
-
-                                                    }
-                                                    else
-                                                        break;
-                                                }
-                                            }
+                                            // showCacheRegion advances the shared count and proc
+                                            // fields that the progress timer in InputStamm reads;
+                                            // it ends when all tiles are stored, on cancel or on a
+                                            // failed download, and leaves cancel set.
+                                            await showCacheRegion();
 
                                             // Success is judged only by proc having reached count;
-                                            // a loop left by cancel or by declining after an error
-                                            // normally leaves them unequal and skips switching to
-                                            // the local map.
+                                            // a run left by cancel or after an error leaves them
+                                            // unequal and skips switching to the local map.
                                             if (proc == count)
                                             {
                                                 Acr.UserDialogs.UserDialogs.Instance.Alert("Der Karten-Cache wurde mit " + count + " Karten angelegt.");
 
-                                                // The name is stored without the extension in
-                                                // CustomMap but with ".db3" in the preferences,
-                                                // matching the file name checked and deleted above.
-                                                CustomMap.strCacheName = cachename;
-
-                                                Preferences.Set(Settings.strMapCacheName, CustomMap.strCacheName + ".db3");
-                                                Preferences.Set(Settings.intMapSource, (int)CustomMap.customMaps.LOCAL);
-                                                App.customMap._CurrentMap = CustomMap.customMaps.LOCAL;
-
-                                                // Button refreshen wegen Kartenwechsel
-                                                foreach(var item in this.mapButtons)
-                                                {
-                                                    item.BackgroundColor = Color.LightGray;
-                                                }
-                                                // FindByName returns null if no element named
-                                                // btLocalMap exists in the XAML, and the next line
-                                                // would then throw.
-                                                var button1 = FindByName("btLocalMap") as Button;
-                                                button1.BackgroundColor = Color.GreenYellow;
+                                                // The name is stored without ".db3", as the layer
+                                                // menu's cache picker lists it; the menu's switch
+                                                // then saves "UseMapCache" and turns the cache on.
+                                                Application.Current.Properties["MapCacheName"] = cachename;
+                                                ((LayersView)SlideMenu).switchCacheVerwenden.IsToggled = true;
                                             }
 
                                             // Abbruch?

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using SlideOverKit;
 using Acr.UserDialogs;
 using SQLite;
@@ -19,7 +20,7 @@ namespace GISApp
 		/// fails after its retries stops the run and deletes the cache file; cancel is always left
 		/// true on exit.
 		/// </summary>
-		private async void showCacheRegion()
+		private async Task showCacheRegion()
         {
             var database = new SQLiteAsyncConnection(DependencyService.Get<IInterfaceMethods>().GetExportPath("Cache", cachename + ".db3"));
             await database.CreateTableAsync<tiles>();

@@ -541,7 +541,7 @@ namespace GISApp
             }
             if (CustomMap.state == CustomMap.State.STATE_MOVETEXT)
             {
-                lbHelp.Text = "Text lôschen";
+                lbHelp.Text = "Text löschen";
                 lbHelp.IsVisible = true;
                 btOk.IsVisible = true;
                 btDelete.IsVisible = true;

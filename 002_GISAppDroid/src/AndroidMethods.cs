@@ -12,7 +12,6 @@ using GISApp;
 using System.IO;
 using GISApp.Droid;
 using Xamarin.Forms;
-using GISApp.Helpers;
 using Android.Provider;
 using Android.Graphics;
 using System.Drawing;
