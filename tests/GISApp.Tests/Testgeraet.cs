@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GISApp.Tests
+{
+    /// <summary>
+    /// The server replacement, started once on a free local port for all tests.
+    /// </summary>
+    public class Serverfixture : IDisposable
+    {
+        public const string Benutzer = "foerster";
+        public const string Passwort = "wald";
+        public readonly string Daten = Testgeraet.NeuerOrdner();
+        public readonly WebApplication Server;
+        public readonly string Url;
+
+        public Serverfixture()
+        {
+            Server = global::Server.FmpServer.Start("http://127.0.0.1:0", Daten, Benutzer, Passwort);
+            Url = Server.Urls.First();
+        }
+
+        public void Dispose() => Server.StopAsync().Wait();
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<Serverfixture> { }
+
+    /// <summary>
+    /// Starts the app as the phone does (MainActivity on the device stand-in) on a data folder of the test's own.
+    /// </summary>
+    public static class Testgeraet
+    {
+        public static string Daten;
+
+        public static string NeuerOrdner()
+        {
+            string ordner = Path.Combine(Path.GetTempPath(), "gisapp-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ordner);
+            return ordner;
+        }
+
+        public static void Starte(string daten = null)
+        {
+            Daten = daten ?? NeuerOrdner();
+            Environment.SetEnvironmentVariable("GISAPP_DATA", Daten);
+            DeviceScreen.Start(Assembly.Load("GISApp.Android"));
+        }
+
+        /// <summary>
+        /// First start and login through the login page against the server replacement.
+        /// </summary>
+        public static void StarteAngemeldet(Serverfixture server, string passwort = Serverfixture.Passwort)
+        {
+            Starte();
+            DeviceScreen.Tap("Service einstellen");
+            DeviceScreen.Answer(server.Url);
+            DeviceScreen.Enter("entryBenutzer", Serverfixture.Benutzer);
+            DeviceScreen.Enter("entryPasswort", passwort);
+            DeviceScreen.Tap("Save.png");
+            DeviceScreen.Idle();
+        }
+
+        public static string Datei(params string[] teile) => Path.Combine(new[] { Daten }.Concat(teile).ToArray());
+
+        public static string Log => File.Exists(Datei("Log", "log.txt")) ? File.ReadAllText(Datei("Log", "log.txt")) : "";
+    }
+}
