@@ -14,13 +14,13 @@ namespace Acr.UserDialogs
 
         static Page Seite => Application.Current.MainPage;
 
-        public Task<bool> ConfirmAsync(string message, string title = null, string okText = null, string cancelText = null)
-            => Seite.DisplayAlert(title, message, okText ?? "Ok", cancelText ?? "Abbrechen");
+        public Task<bool> ConfirmAsync(string message, string title, string okText, string cancelText)
+            => Seite.DisplayAlert(title, message, okText, cancelText);
 
         public Task AlertAsync(string message, string title = null, string okText = null)
             => Seite.DisplayAlert(title, message, okText ?? "Ok");
 
-        public void Alert(string message, string title = null, string okText = null) => AlertAsync(message, title, okText);
+        public void Alert(string message, string title = null) => AlertAsync(message, title);
 
         public void ShowLoading(string title = null) => Console.WriteLine("[Loading] " + title);
 
