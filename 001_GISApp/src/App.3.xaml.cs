@@ -146,6 +146,7 @@ namespace GISApp
         {
             DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", "Restore " + filename);
             DependencyService.Get<IInterfaceMethods>().Backup(backup_dir, filename, "", "Massnahme.xml");
+            massnahmedoc.LoadXml(DependencyService.Get<IInterfaceMethods>().ReadText("", "Massnahme.xml"));
         }
 
         protected override void OnStart()

@@ -90,6 +90,7 @@ namespace GISApp
 
             ToolbarItem ti = new ToolbarItem { Order = ToolbarItemOrder.Secondary, IconImageSource = "Map.png", Priority = 0, Command = cmdMap };
             ToolbarItems.Add(ti);
+            ToolbarItems.Add(new ToolbarItem { Order = ToolbarItemOrder.Secondary, Text = "Alles teilen", Priority = 0, Command = cmdAllesTeilen });
 
             // Both documents are loaded before any tab is shown, because ShowActiveTab and the tap
             // handler read them directly.
@@ -232,12 +233,16 @@ namespace GISApp
                 App.massnahme[active].Clear();
 
                 XmlNodeList xntabs = App.configdoc.SelectSingleNode("WFP").SelectSingleNode("CONFIG").ChildNodes[active].SelectNodes("TAB");
-                // Creates an empty category element when the document has none, so the DS lookup
-                // below never starts from a missing node.
-                if (App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(active)) == null)
+                // Creates an empty element for each category the document has none for, as the
+                // combined view does, so neither the DS lookup below nor the row actions (delete,
+                // share, PDF, send), which walk every category, start from a missing node.
+                for (int k = 0; k < App.massnahmencount; k++)
                 {
-                    XmlElement xn = App.actualdoc.CreateElement(App.GetMassnahmeName(active));
-                    App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(xn);
+                    if (App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(k)) == null)
+                    {
+                        XmlElement xn = App.actualdoc.CreateElement(App.GetMassnahmeName(k));
+                        App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(xn);
+                    }
                 }
                 XmlNodeList xnds = App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(active)).SelectNodes("DS");
                 if (xnds != null)
@@ -806,9 +811,9 @@ namespace GISApp
                             n.InnerText = Guid.NewGuid().ToString();
                         }
                         // The header name gets the next number after the last one stored for this
-                        // category in the application properties.
+                        // category in the application properties; without one it stays as it is.
                         XmlNode kopf = newNode.SelectSingleNode("KOPF").SelectSingleNode("Name");
-                        if(kopf != null)
+                        if(kopf != null && Application.Current.Properties.ContainsKey(App.GetMassnahmeName(t)) && (string)Application.Current.Properties[App.GetMassnahmeName(t)] != "")
                             kopf.InnerText = App.IncNummer((string)Application.Current.Properties[App.GetMassnahmeName(t)]);
                         // The final true marks the edit page as opened for a record made from a
                         // template.

@@ -174,9 +174,12 @@ namespace GISApp
             DoRefreshLayers();
         }
 
-        // Colour of a category: the Color attribute of its NAME in Config.xml.
+        // Colour of a category: the Color attribute of its NAME in Config.xml; a measurement on the
+        // overview map has no category (-1) and is grey.
         public Color GetColor(int type)
         {
+            if (type < 0)
+                return Color.Gray;
             return Color.FromHex(App.configdoc.SelectSingleNode("WFP").SelectSingleNode("CONFIG").ChildNodes[type].SelectSingleNode("NAME").Attributes["Color"].Value);
         }
 

@@ -821,8 +821,8 @@ namespace GISApp
                                 tmp.InnerText = checkboxes[cntSwitch++].IsChecked ? "True" : "False";
                             }
                             // For a new record or one from a template, the saved Name becomes the
-                            // base for the next automatic number.
-                            if ((strGuid == null || IsFromVorlage) && tmp.Name == "Name")
+                            // base for the next automatic number; a template itself is never numbered.
+                            if ((strGuid == null || IsFromVorlage) && !App.auswahlPage.bVorlagen && tmp.Name == "Name")
                             {
                                 Application.Current.Properties[App.GetMassnahmeName(massnahmetyp)] = tmp.InnerText;
                                 await Application.Current.SavePropertiesAsync();
@@ -864,8 +864,8 @@ namespace GISApp
         }
 
         /// <summary>
-        /// Saves, then opens the map for this record. The bounding box of its pins, texts and
-        /// polygons is stored as the initial region.
+        /// Saves, then opens the map for this record. The bounding box of its pins, texts,
+        /// polygons and lines is stored as the initial region.
         /// </summary>
         Command cmdFlaeche
         {
@@ -932,7 +932,11 @@ namespace GISApp
                                 }
                             }
                         }
-                        foreach (CustomMap.clsPolygon polygon in App.customMap.polygons)
+                        // Lines count with their points like the areas.
+                        List<CustomMap.clsPolygon> flaechen = new List<CustomMap.clsPolygon>(App.customMap.polygons);
+                        foreach (CustomMap.clsPolyline linie in App.customMap.polylines)
+                            flaechen.Add(new CustomMap.clsPolygon { massn_guid = linie.massn_guid, ShapeCoordinates = linie.ShapeCoordinates });
+                        foreach (CustomMap.clsPolygon polygon in flaechen)
                         {
                             if (main.strGuid == polygon.massn_guid)
                             {

@@ -33,8 +33,21 @@ while ((zeile = Console.ReadLine()) != null && zeile.Trim() != "quit")
             case "back": DeviceScreen.Back(); break;
             case "menu": DeviceScreen.OpenMenu(); break;
             case "maptap": DeviceScreen.MapTap(Zahl(zwei[0]), Zahl(zweites)); break;
+            case "mapzoom": // mapzoom <lat> <lon> <radius km>
+                string[] kreis = rest.Split(' ');
+                DeviceScreen.MapZoom(Zahl(kreis[0]), Zahl(kreis[1]), Zahl(kreis[2]));
+                break;
             case "maplongpress": DeviceScreen.MapLongPress(Zahl(zwei[0]), Zahl(zweites)); break;
+            case "mapdrag": // mapdrag <lat> <lon> <to lat> <to lon>
+                double[] z = Array.ConvertAll(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries), Zahl);
+                DeviceScreen.MapDrag(z[0], z[1], z[2], z[3]);
+                break;
             case "show": Console.Write(DeviceScreen.Show()); break;
+            case "scan": // holds a QR code of the text in front of the open scanner page's camera
+                var qr = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = { Width = 200, Height = 200 } }.Write(rest);
+                DeviceScreen.Invoke(() => ((ZXing.Net.Mobile.Forms.ZXingScannerPage)DeviceScreen.CurrentPage).Feed(qr.Pixels, qr.Width, qr.Height));
+                DeviceScreen.Idle();
+                break;
             case "wait": Thread.Sleep(TimeSpan.FromSeconds(Zahl(rest))); DeviceScreen.Idle(); break;
             case "": break;
             default: Console.WriteLine("[Device] unbekannt: " + zeile); break;

@@ -71,5 +71,17 @@ namespace GISApp.Tests
         public static string Datei(params string[] teile) => Path.Combine(new[] { Daten }.Concat(teile).ToArray());
 
         public static string Log => File.Exists(Datei("Log", "log.txt")) ? File.ReadAllText(Datei("Log", "log.txt")) : "";
+
+        /// <summary>
+        /// Logs in, writes the records (category elements holding DS, e.g. "&lt;PFLANZUNG&gt;&lt;DS&gt;...") into the
+        /// device's Massnahme.xml and the templates into Vorlage.xml, and starts the app again on them.
+        /// </summary>
+        public static void StarteMitDaten(Serverfixture server, string massnahmen, string vorlagen = "")
+        {
+            StarteAngemeldet(server);
+            File.WriteAllText(Datei("Massnahme.xml"), $"<WFP><APP /><MASSNAHME_VERSION /><MASSNAHME>{massnahmen}</MASSNAHME></WFP>");
+            File.WriteAllText(Datei("Vorlage.xml"), $"<WFP><APP /><MASSNAHME_VERSION /><MASSNAHME>{vorlagen}</MASSNAHME></WFP>");
+            Starte(Daten);
+        }
     }
 }

@@ -85,11 +85,74 @@ namespace Android.Gms.Maps
         public event EventHandler CameraIdle;
 
         // What the device does when the screen is tapped, long pressed or a marker dragged.
+        // A tap goes to the marker under the finger, else to a clickable shape there, else to the map.
         public void RaiseMapClick(LatLng point)
         {
-            if (InfoWindowMarker != null)
-                HideInfoWindow(InfoWindowMarker);
-            MapClick?.Invoke(this, new MapClickEventArgs(point));
+            Marker marker = Getroffen(point, m => true);
+            Polygon polygon = Polygons.FindLast(p => p.Clickable && Innen(p.Points, point));
+            Polyline polyline = Polylines.FindLast(l => l.Clickable && NaheLinie(l.Points, point));
+            if (marker != null)
+                RaiseMarkerClick(marker);
+            else if (polygon != null)
+                RaisePolygonClick(polygon);
+            else if (polyline != null)
+                RaisePolylineClick(polyline);
+            else
+            {
+                if (InfoWindowMarker != null)
+                    HideInfoWindow(InfoWindowMarker);
+                MapClick?.Invoke(this, new MapClickEventArgs(point));
+            }
+        }
+
+        // A long press on a draggable marker picks it up, it is dragged to the second point and let go.
+        public void RaiseDrag(LatLng from, LatLng to)
+        {
+            Marker marker = Getroffen(from, m => m.Draggable);
+            if (marker == null)
+            {
+                RaiseMapLongClick(from);
+                return;
+            }
+            RaiseMarkerDragStart(marker, marker.Position);
+            RaiseMarkerDrag(marker, to);
+            RaiseMarkerDragEnd(marker, to);
+        }
+
+        // A finger covers about a thirtieth of the screen's width; the top marker nearest the point is hit.
+        double Toleranz => Math.Max((region.Northeast.Longitude - region.Southwest.Longitude) / 30, 0.00001);
+
+        double Abstand(LatLng a, LatLng b) => Math.Max(Math.Abs(a.Latitude - b.Latitude), Math.Abs(a.Longitude - b.Longitude));
+
+        Marker Getroffen(LatLng point, Predicate<Marker> art)
+        {
+            Marker treffer = null;
+            foreach (Marker m in Markers)
+                if (art(m) && Abstand(m.Position, point) <= Toleranz && (treffer == null || Abstand(m.Position, point) <= Abstand(treffer.Position, point)))
+                    treffer = m;
+            return treffer;
+        }
+
+        static bool Innen(IList<LatLng> ring, LatLng p)
+        {
+            bool innen = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+                if ((ring[i].Latitude > p.Latitude) != (ring[j].Latitude > p.Latitude)
+                    && p.Longitude < (ring[j].Longitude - ring[i].Longitude) * (p.Latitude - ring[i].Latitude) / (ring[j].Latitude - ring[i].Latitude) + ring[i].Longitude)
+                    innen = !innen;
+            return innen;
+        }
+
+        bool NaheLinie(IList<LatLng> linie, LatLng p)
+        {
+            for (int i = 1; i < linie.Count; i++)
+            {
+                double dx = linie[i].Longitude - linie[i - 1].Longitude, dy = linie[i].Latitude - linie[i - 1].Latitude;
+                double t = dx == 0 && dy == 0 ? 0 : Math.Clamp(((p.Longitude - linie[i - 1].Longitude) * dx + (p.Latitude - linie[i - 1].Latitude) * dy) / (dx * dx + dy * dy), 0, 1);
+                if (Abstand(new LatLng(linie[i - 1].Latitude + t * dy, linie[i - 1].Longitude + t * dx), p) <= Toleranz)
+                    return true;
+            }
+            return false;
         }
 
         public void RaiseMapLongClick(LatLng point) => MapLongClick?.Invoke(this, new MapLongClickEventArgs(point));

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
+using Xamarin.Forms.Maps;
 using Xamarin.Forms.Maps.Android;
 
 namespace Xamarin.Forms.Platform.Android
@@ -68,14 +69,14 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         // Waits until the main thread has nothing queued and no async handler is still running
-        // (one waiting for an open dialog counts as done).
+        // (one waiting for an open dialog or a modal page's input counts as done).
         public static void Idle(double seconds = 30)
         {
             DateTime ende = DateTime.Now.AddSeconds(seconds);
             while (true)
             {
-                Invoke(Geraet.Abgleich);
-                if (Hauptthread.Ausstehend == 0 && (Hauptthread.Laufend <= 0 || DialogOpen) || DateTime.Now > ende)
+                bool modal = Invoke(() => { Geraet.Abgleich(); return Geraet.App?.MainPage?.Navigation.ModalStack.Count > 0; });
+                if (Hauptthread.Ausstehend == 0 && (Hauptthread.Laufend <= 0 || DialogOpen || modal) || DateTime.Now > ende)
                     return;
                 Thread.Sleep(20);
             }
@@ -160,21 +161,36 @@ namespace Xamarin.Forms.Platform.Android
             return true;
         }
 
-        // Types the text into an entry, editor or search bar (then Completed), or sets a date picker's date.
+        // Types the text into an entry, editor or search bar (then Completed), or sets a date picker's date;
+        // a field without a name is found by the label above it.
         public static void Enter(string name, string text)
         {
             Invoke(() =>
             {
-                switch (Suchen(name, null, e => e is InputView || e is DatePicker || e is EntryCell).Last())
+                switch (Eingabefeld(name))
                 {
                     case DatePicker datum: datum.Date = DateTime.Parse(text, CultureInfo.GetCultureInfo("de-DE")); break;
                     case Entry eingabe: eingabe.Text = text; ((IEntryController)eingabe).SendCompleted(); break;
                     case InputView eingabe: eingabe.Text = text; break;
-                    case EntryCell zelle: zelle.Text = text; break;
+                    case EntryCell zelle: zelle.Text = text; zelle.SendCompleted(); break;
                     default: throw new InvalidOperationException($"In '{name}' kann nichts eingegeben werden");
                 }
             });
             Idle();
+        }
+
+        static Element Eingabefeld(string name)
+        {
+            Func<Element, bool> art = e => e is InputView || e is DatePicker || e is EntryCell;
+            try { return Suchen(name, null, art).Last(); }
+            catch (InvalidOperationException)
+            {
+                List<Element> alle = Alle().Select(p => p.Last()).ToList();
+                int beschriftung = alle.FindIndex(e => e is Label l && l.Text == name);
+                if (beschriftung < 0)
+                    throw;
+                return alle.Skip(beschriftung).First(art);
+            }
         }
 
         public static void Pick(string name, string itemText)
@@ -221,9 +237,26 @@ namespace Xamarin.Forms.Platform.Android
             Idle();
         }
 
+        // Pans and pinches the map until it shows the circle around the point.
+        public static void MapZoom(double latitude, double longitude, double radiusKilometers)
+        {
+            MapSpan span = MapSpan.FromCenterAndRadius(new Position(latitude, longitude), Distance.FromKilometers(radiusKilometers));
+            Invoke(() => Map.MoveCamera(CameraUpdateFactory.NewLatLngBounds(new LatLngBounds(
+                new LatLng(latitude - span.LatitudeDegrees / 2, longitude - span.LongitudeDegrees / 2),
+                new LatLng(latitude + span.LatitudeDegrees / 2, longitude + span.LongitudeDegrees / 2)), 0)));
+            Idle();
+        }
+
         public static void MapLongPress(double latitude, double longitude)
         {
             Invoke(() => Map.RaiseMapLongClick(new LatLng(latitude, longitude)));
+            Idle();
+        }
+
+        // Presses on the draggable marker at the first point, drags it to the second and lets go.
+        public static void MapDrag(double latitude, double longitude, double toLatitude, double toLongitude)
+        {
+            Invoke(() => Map.RaiseDrag(new LatLng(latitude, longitude), new LatLng(toLatitude, toLongitude)));
             Idle();
         }
 
@@ -241,11 +274,26 @@ namespace Xamarin.Forms.Platform.Android
                 List<string> angaben = Texte(e).Select(t => "\"" + t + "\"").ToList();
                 if (e is Switch || e is SwitchCell || e is CheckBox || e is Picker || e is DatePicker)
                     angaben.Add("= " + (e as Switch)?.IsToggled + (e as SwitchCell)?.On + (e as CheckBox)?.IsChecked + (e as Picker)?.SelectedItem + (e is Picker p ? " [" + string.Join("|", p.Items) + "]" : "") + (e as DatePicker)?.Date.ToString("d", CultureInfo.GetCultureInfo("de-DE")));
+                if (e is WebView w && w.Source is UrlWebViewSource u)
+                    angaben.Add(u.Url);
                 if (namen.TryGetValue(e, out string name) || angaben.Count > 0 || e.AutomationId != null)
                     text.AppendLine($"{new string(' ', pfad.Length * 2)}{e.GetType().Name} {name} {e.AutomationId} {string.Join(" ", angaben)}");
             }
+            // Where the map looks and what it draws: markers (with their title), areas and lines.
+            if (Map != null && alle.Any(p => p.Last() is Maps.Map))
+            {
+                text.AppendLine($"  [Karte] Mitte {Punkt(Map.CameraPosition.Target)}, Ecken {Punkt(Map.Projection.VisibleRegion.NearLeft)} / {Punkt(Map.Projection.VisibleRegion.FarRight)}");
+                foreach (Marker m in Map.Markers)
+                    text.AppendLine($"  [Karte] Marker {Punkt(m.Position)} \"{m.Title}\"{(m.Draggable ? " verschiebbar" : "")}");
+                foreach (Polygon f in Map.Polygons)
+                    text.AppendLine("  [Karte] Fläche " + string.Join(", ", f.Points.Select(Punkt)));
+                foreach (Polyline l in Map.Polylines)
+                    text.AppendLine("  [Karte] Linie " + string.Join(", ", l.Points.Select(Punkt)));
+            }
             return text.ToString();
         });
+
+        static string Punkt(LatLng p) => string.Format(CultureInfo.InvariantCulture, "{0:0.000000} {1:0.000000}", p.Latitude, p.Longitude);
 
         static bool Blatt(Page seite) => !(seite is IPageContainer<Page> || seite is FlyoutPage);
 
@@ -274,6 +322,10 @@ namespace Xamarin.Forms.Platform.Android
         {
             Dictionary<Element, string> namen = Namen(alle);
             alle = alle.Where(p => art?.Invoke(p.Last()) ?? true).ToList();
+            // "NAME#2": the second element of that name (e.g. the "bis" entry of a filter field).
+            string[] nummer = schluessel.Split('#');
+            if (nummer.Length == 2 && int.TryParse(nummer[1], out int n))
+                return alle.Where(p => namen.TryGetValue(p.Last(), out string name) && name == nummer[0]).ElementAtOrDefault(n - 1) ?? throw new InvalidOperationException($"'{schluessel}' ist nicht zu sehen");
             return alle.FirstOrDefault(p => namen.TryGetValue(p.Last(), out string name) && name == schluessel)
                 ?? alle.FirstOrDefault(p => p.Last().AutomationId == schluessel)
                 ?? alle.FirstOrDefault(p => Texte(p.Last()).Contains(schluessel))
@@ -289,6 +341,10 @@ namespace Xamarin.Forms.Platform.Android
                     foreach (FieldInfo feld in typ.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         if (feld.GetValue(e) is Element wert && !namen.ContainsKey(wert))
                             namen[wert] = feld.Name.StartsWith("<") ? feld.Name.Substring(1, feld.Name.IndexOf('>') - 1) : feld.Name;
+            // The app's controls held by no field go by their Name (the config field they edit).
+            foreach (Element e in alle.Select(p => p.Last()))
+                if (!namen.ContainsKey(e) && e.GetType().GetProperty("Name")?.GetValue(e) is string eigener)
+                    namen[e] = eigener;
             return namen;
         }
 

@@ -56,6 +56,12 @@ namespace Xamarin.Forms.Maps.Android
             NativeMap = map;
             Aktuell = map;
             SetMapType();
+            // As on a phone, every camera move (the app's or the user's gestures) updates the visible region.
+            map.CameraIdle += (s, e) =>
+            {
+                LatLngBounds b = map.Projection.VisibleRegion.LatLngBounds;
+                Element.SetVisibleRegion(new MapSpan(new Position(b.Center.Latitude, b.Center.Longitude), b.Northeast.Latitude - b.Southwest.Latitude, b.Northeast.Longitude - b.Southwest.Longitude));
+            };
             // As on a phone, the camera goes to the last asked region once the map is laid out.
             if (Element.LastMoveToRegion != null)
                 Device.BeginInvokeOnMainThread(() => MoveToRegion(Element.LastMoveToRegion));
