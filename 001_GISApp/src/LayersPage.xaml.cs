@@ -62,10 +62,10 @@ namespace GISApp
             {
                 if (sender == section.ElementAt(i))
                 {
-                    // The previous accepted value is kept in ClassId, so an entry outside 0–100
-                    // (percent, as CreateTile draws it) reverts to it instead of being saved.
+                    // The previous accepted value is kept in ClassId, so an entry outside 0–255
+                    // reverts to it instead of being saved.
                     int num = App.ConvertToInt(((EntryCell)section.ElementAt(i)).ValueText);
-                    if (num < 0 || num > 100)
+                    if (num < 0 || num > 255)
                     {
                         ((EntryCell)section.ElementAt(i)).ValueText = ((EntryCell)section.ElementAt(i)).ClassId;
                     }

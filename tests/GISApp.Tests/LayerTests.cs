@@ -131,7 +131,7 @@ namespace GISApp.Tests
         }
 
         [Fact]
-        public void TransparenzNimmtNur0Bis100()
+        public void TransparenzNimmtNur0Bis255()
         {
             Testgeraet.StarteAngemeldet(server);
             string vorher = Layer(Wald).GetAttribute("opacity");
@@ -139,7 +139,7 @@ namespace GISApp.Tests
             DeviceScreen.Tap("Einstellungen");
             DeviceScreen.Tap("Transparenz");
 
-            DeviceScreen.Enter(Wald, "101");
+            DeviceScreen.Enter(Wald, "256");
             Assert.Equal(vorher, ((EntryCell)DeviceScreen.Find(Wald)).Text);
             DeviceScreen.Enter(Wald, "40");
             DeviceScreen.Back();
@@ -374,6 +374,24 @@ namespace GISApp.Tests
         public void KachelanfrageNachVersionUndAchsentausch(string vorlage, string invertaxis, string erwartet)
         {
             Assert.Equal(erwartet, new CustomTileProvider(vorlage, null, null, invertaxis, null, 100, -1).GetUrl(5, 2, 3));
+        }
+
+        // The layers are drawn in their order: a later one covers the earlier with its opacity.
+        [Fact]
+        public void CreateTileZeichnetLagenInReihenfolge()
+        {
+            Testgeraet.Starte();
+            byte[] Flaeche(SKColor farbe)
+            {
+                using var bild = new SKBitmap(256, 256);
+                bild.Erase(farbe);
+                return bild.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+            }
+
+            byte[] kachel = DependencyService.Get<IInterfaceMethods>().CreateTile(new List<CacheBytes> {
+                new CacheBytes { bytes = Flaeche(SKColors.Red), opacity = 100 }, new CacheBytes { bytes = Flaeche(SKColors.Blue), opacity = 40 } });
+
+            Assert.Equal(new SKColor(153, 0, 102), Pixel(kachel, 10, 200));
         }
 
         [Theory]
