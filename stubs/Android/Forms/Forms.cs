@@ -64,6 +64,7 @@ namespace Xamarin.Forms.Platform.Android
             while (Warteschlange.TryTake(out _))
                 Interlocked.Decrement(ref Ausstehend);
             Laufend = 0;
+            Post(() => SynchronizationContext.SetSynchronizationContext(new Kontext()));
         }
 
         static void Schleife()
@@ -106,12 +107,30 @@ namespace Xamarin.Forms.Platform.Android
             timer.Change(intervall, Timeout.InfiniteTimeSpan);
         }
 
+        // The context of one app session: awaits of an earlier session no longer come back.
         class Kontext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => Hauptthread.Post(() => d(state));
+            readonly int generation = Generation;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                if (generation == Generation)
+                    Hauptthread.Post(() => d(state));
+            }
+
             public override void Send(SendOrPostCallback d, object state) => DeviceScreen.Invoke(() => d(state));
-            public override void OperationStarted() => Interlocked.Increment(ref Laufend);
-            public override void OperationCompleted() => Interlocked.Decrement(ref Laufend);
+
+            public override void OperationStarted()
+            {
+                if (generation == Generation)
+                    Interlocked.Increment(ref Laufend);
+            }
+
+            public override void OperationCompleted()
+            {
+                if (generation == Generation)
+                    Interlocked.Decrement(ref Laufend);
+            }
             public override SynchronizationContext CreateCopy() => this;
         }
     }
