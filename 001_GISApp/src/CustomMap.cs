@@ -52,15 +52,9 @@ namespace GISApp
             public List<Position> ShapeCoordinates { get; set; } = new List<Position>();
         }
 
-        public class clsPolyline
+        // A line keeps the same data as an area.
+        public class clsPolyline : clsPolygon
         {
-            public string guid { get; set; } = Guid.NewGuid().ToString();
-            public string massn_guid { get; set; }
-            public int type { get; set; }
-            public bool vorlage { get; set; }
-            public string beschreibung { get; set; }
-            public string tooltip { get; set; }
-            public List<Position> ShapeCoordinates { get; set; } = new List<Position>();
         }
 
         // One overlay layer: URL template, credentials, axis swap ("true"/"false"), opacity and order.

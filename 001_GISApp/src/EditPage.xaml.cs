@@ -934,8 +934,7 @@ namespace GISApp
                         }
                         // Lines count with their points like the areas.
                         List<CustomMap.clsPolygon> flaechen = new List<CustomMap.clsPolygon>(App.customMap.polygons);
-                        foreach (CustomMap.clsPolyline linie in App.customMap.polylines)
-                            flaechen.Add(new CustomMap.clsPolygon { massn_guid = linie.massn_guid, ShapeCoordinates = linie.ShapeCoordinates });
+                        flaechen.AddRange(App.customMap.polylines);
                         foreach (CustomMap.clsPolygon polygon in flaechen)
                         {
                             if (main.strGuid == polygon.massn_guid)
