@@ -373,11 +373,11 @@ namespace GISApp
 				string sourceLayers = "";
 				var layers = strLayerUrl.IndexOf("&LAYERS=");
 				var ii = 0;
-				// Copies the LAYERS value character by character up to the next '&', so the
-				// template must hold LAYERS followed by at least one more parameter. If LAYERS is
-				// last, or absent so IndexOf gives -1, the index runs off the string or reads the
-				// wrong text.
-				while (strLayerUrl[layers + 8 + ii] != '&')
+				// Copies the LAYERS value character by character up to the next '&' or the end.
+				// An overlay without LAYERS, such as a tile template, has nothing to query.
+				if (layers < 0)
+					return;
+				while (layers + 8 + ii < strLayerUrl.Length && strLayerUrl[layers + 8 + ii] != '&')
 				{
 					sourceLayers += strLayerUrl[layers + 8 + ii++];
 				}

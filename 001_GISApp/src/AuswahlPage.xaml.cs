@@ -806,7 +806,7 @@ namespace GISApp
                         XmlNode newNode = App.massnahmedoc.ImportNode(node, true);
                         App.massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(t)).AppendChild(newNode);
                         
-                        foreach(XmlNode n in newNode.SelectNodes("//GUID"))
+                        foreach(XmlNode n in newNode.SelectNodes(".//GUID"))
                         {
                             n.InnerText = Guid.NewGuid().ToString();
                         }

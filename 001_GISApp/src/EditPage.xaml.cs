@@ -710,6 +710,9 @@ namespace GISApp
             ele = App.actualdoc.CreateElement("GUID");
             ele.InnerText = Guid.NewGuid().ToString();
             ds.AppendChild(ele);
+            ele = App.actualdoc.CreateElement("MARKER");
+            ele.InnerText = "0";
+            ds.AppendChild(ele);
             index = massnahme.SelectNodes("DS").Count - 1;
 
             for (int i = 0; i < tablist.Count; i++)
@@ -1053,9 +1056,9 @@ namespace GISApp
 
                         App.vorlagedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(massnahmetyp)).AppendChild(importNode);
 
-                        // Every GUID element matched by this XPath gets a new value, so the copy
-                        // does not share IDs with its source.
-                        foreach(XmlNode node in importNode.SelectNodes("//GUID"))
+                        // Every GUID inside the copy gets a new value, so the copy does not share
+                        // IDs with its source.
+                        foreach(XmlNode node in importNode.SelectNodes(".//GUID"))
                         {
                             node.InnerText = Guid.NewGuid().ToString();
                         }
@@ -1106,7 +1109,7 @@ namespace GISApp
                         XmlNode importNode = App.massnahmedoc.ImportNode(ds, true);
                         App.massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(massnahmetyp)).AppendChild(importNode);
 
-                        foreach (XmlNode node in importNode.SelectNodes("//GUID"))
+                        foreach (XmlNode node in importNode.SelectNodes(".//GUID"))
                         {
                             node.InnerText = Guid.NewGuid().ToString();
                         }

@@ -554,6 +554,7 @@ namespace GISApp
             {
                 if (App.customMap.Messen)
                 {
+                    App.customMap.Messen = false;
                     App.customMap.DoPolygonReady();
                     App.customMap.DoRefreshElements();
                     return;
@@ -563,6 +564,7 @@ namespace GISApp
             {
                 if (App.customMap.Messen)
                 {
+                    App.customMap.Messen = false;
                     App.customMap.DoPolygonReady();
                     App.customMap.DoRefreshElements();
                     return;

@@ -307,6 +307,7 @@ namespace GISApp
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            App.mainPage = this;
 
             // Titel und Color
             FlyoutPage flyout = (FlyoutPage)App.Current.MainPage;
@@ -585,6 +586,7 @@ namespace GISApp
         //----------------------------------------
         public void btCancel_Clicked(object sender, EventArgs e)
         {
+            App.customMap.Messen = false;
             // Bearbeitung Pin
             if (CustomMap.state == CustomMap.State.STATE_INSERTPIN)
             {

@@ -58,6 +58,7 @@ namespace GISApp.Tests
                 new[] { "DATUM", "REVIER", "FLAECHE", "GEZAEUNT", "STATUS" }.Select(f => kopf[f].InnerText));
             Assert.Matches(@"^\d{8}_\d{6}$", kopf["DATUM_ANDERUNG"].InnerText);
             Assert.Equal("3", doc.SelectSingleNode("WFP/MASSNAHME_VERSION").InnerText);
+            Assert.Equal("0", kopf.ParentNode["MARKER"]?.InnerText);
             DeviceScreen.Back();
             DeviceScreen.Tap("Neu.png");
             Assert.Equal("P-8", Nummer);
@@ -138,6 +139,7 @@ namespace GISApp.Tests
             Assert.NotEqual(Datei("Massnahme.xml").SelectSingleNode("//DS[KOPF/Name='P-1']/GUID").InnerText, kopie["GUID"].InnerText);
             Assert.Equal(kartenelemente == "Ja", kopie["EINSATZFLAECHE_GEO"] != null);
             Assert.Null(kopie.SelectSingleNode(".//DS_GEO[GUID='g-1']"));
+            Assert.NotNull(Datei("Massnahme.xml").SelectSingleNode("//DS[KOPF/Name='P-1']//DS_GEO[GUID='g-1']"));
             Assert.Equal((titel, name), (DeviceScreen.CurrentPage.Title, Nummer));
         }
 
@@ -146,6 +148,7 @@ namespace GISApp.Tests
         {
             Testgeraet.StarteMitDaten(server, $"<PFLANZUNG>{Ds("P-4")}</PFLANZUNG>", $"<PFLANZUNG>{Ds("", kopf: "<DATUM /><REVIER>Am Weiher</REVIER><BEMERKUNG>Vorlage</BEMERKUNG>")}</PFLANZUNG>");
             DeviceScreen.Invoke(() => Application.Current.Properties["PFLANZUNG"] = "P-4");
+            string quelle = Datei("Massnahme.xml").SelectSingleNode("//DS[KOPF/Name='P-4']/GUID").InnerText;
             Menue("Vorlagen");
 
             DeviceScreen.Tap("Am Weiher");
@@ -156,6 +159,7 @@ namespace GISApp.Tests
             XmlNode vorlage = Datei("Vorlage.xml").SelectSingleNode("//DS");
             Assert.Equal("Vorlage", neu.SelectSingleNode("KOPF/BEMERKUNG").InnerText);
             Assert.NotEqual(vorlage["GUID"].InnerText, neu["GUID"].InnerText);
+            Assert.NotNull(Datei("Massnahme.xml").SelectSingleNode($"//DS[GUID='{quelle}']"));
             Assert.Equal("", vorlage.SelectSingleNode("KOPF/Name").InnerText);
             DeviceScreen.Back();
             DeviceScreen.Tap("Neu.png");

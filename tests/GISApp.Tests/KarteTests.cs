@@ -203,8 +203,16 @@ namespace GISApp.Tests
         [Fact]
         public void MessenZeigtLaengeUmfangUndFlaecheOhneZuSchreiben()
         {
-            StarteMit(server, "");
+            StarteMit(server, Geo("POLYGON", "POLYGON ((8.4000000 48.4000000, 8.4200000 48.4000000, 8.4200000 48.4200000))"));
+            DeviceScreen.Tap("Layers.png");
+            DeviceScreen.Tap("CheckOff.png", "Pflanzung");
+            // The record's map, opened from the overview and closed again, leaves the overview measuring.
+            DeviceScreen.MapTap(48.405, 8.415);
+            DeviceScreen.Tap("MapEditW.png");
+            DeviceScreen.Back();
+            DeviceScreen.Back();
             string vorher = File.ReadAllText(Testgeraet.Datei("Massnahme.xml"));
+            int ecken = Marker.Length;
 
             DeviceScreen.Tap("Messen.png");
             DeviceScreen.Tap("Strecke messen");
@@ -224,7 +232,10 @@ namespace GISApp.Tests
 
             Assert.Equal(vorher, File.ReadAllText(Testgeraet.Datei("Massnahme.xml")));
             Assert.Empty(DeviceScreen.Errors);
-            Assert.Empty(Marker);
+            Assert.Equal(ecken, Marker.Length);
+            // After measuring, the area opens its record again.
+            DeviceScreen.MapTap(48.405, 8.415);
+            Assert.IsType<EditPage>(DeviceScreen.CurrentPage);
         }
 
         [Fact]

@@ -213,6 +213,14 @@ namespace GISApp.Tests
             string info = http.GetStringAsync(url).Result;
             Assert.Contains("waldbestand", info);
             Assert.Contains("Lon 11.00000, Lat 49.00000", info);
+
+            // A tile overlay as the first active layer has no LAYERS to query.
+            DeviceScreen.Back();
+            Overlay(Wald, false);
+            Overlay(Wege, true);
+            DeviceScreen.MapLongPress(48.7, 10.6);
+            Assert.IsType<MainPage>(DeviceScreen.CurrentPage);
+            Assert.Empty(DeviceScreen.Errors);
         }
 
         [Fact]

@@ -195,14 +195,6 @@ namespace Android.Gms.Maps
                 PolylineClick?.Invoke(this, new PolylineClickEventArgs(polyline));
         }
 
-        public void RaiseInfoWindowClick(Marker marker)
-        {
-            if (marker.IsInfoWindowShown)
-                InfoWindowClick?.Invoke(this, new InfoWindowClickEventArgs(marker));
-        }
-
-        public void RaiseCameraIdle() => CameraIdle?.Invoke(this, EventArgs.Empty);
-
         public class MapClickEventArgs : EventArgs
         {
             public MapClickEventArgs(LatLng point) { Point = point; }
