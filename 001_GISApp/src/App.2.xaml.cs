@@ -289,114 +289,122 @@ namespace GISApp
         {
             if (IsSenden == true) return;
             IsSenden = true;
-
-            string url = ((string)Xamarin.Forms.Application.Current.Properties["Server"]).ToLower();
-            if (url.EndsWith("/"))
+            // The flag is cleared however the run ends, so a failed send does not block all later ones.
+            try
             {
-                url = url.TrimEnd('/');
-            }
-            if (url.EndsWith("/service.svc"))
-            {
-                url = url.Replace("/service.svc", "");
-            }
-            url = url + "/service.svc";
-            string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-            string password = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
-            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString();
-            BasicHttpBinding vBinding = new BasicHttpBinding();
-            EndpointAddress vEndPoint = new EndpointAddress($"{url}");
-            vBinding.MaxBufferPoolSize = 2147483647;
-            vBinding.MaxBufferSize = int.MaxValue;
-            vBinding.MaxReceivedMessageSize = 2147483647;
-            vBinding.SendTimeout = TimeSpan.FromMinutes(1);
-            ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
-            IService proxy = channel.CreateChannel();
-            bool aktualisieren = false;
-
-            for (int i = 0; i < massnahmencount; i++)
-            {
-                if (massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)) == null)
+                string url = ((string)Xamarin.Forms.Application.Current.Properties["Server"]).ToLower();
+                if (url.EndsWith("/"))
                 {
-                    XmlElement m_node = massnahmedoc.CreateElement(GetMassnahmeName(i));
-                    massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(m_node);
+                    url = url.TrimEnd('/');
                 }
-                XmlNodeList ds_nodes = massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectNodes("DS");
-                if (ds_nodes != null)
+                if (url.EndsWith("/service.svc"))
                 {
-                    for (int j = 0; j < ds_nodes.Count; j++)
-                    {
-                        if (ds_nodes[j].SelectSingleNode("MARKER").InnerText == "1")
-                        {
-                            auswahlPage.AddAppInfo(massnahmedoc);
+                    url = url.Replace("/service.svc", "");
+                }
+                url = url + "/service.svc";
+                string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
+                string password = SecureStorage.GetAsync("Passwort").Result ?? "";
+                string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString();
+                // An https server gets TLS; the default binding takes plain http only.
+                BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
+                EndpointAddress vEndPoint = new EndpointAddress($"{url}");
+                vBinding.MaxBufferPoolSize = 2147483647;
+                vBinding.MaxBufferSize = int.MaxValue;
+                vBinding.MaxReceivedMessageSize = 2147483647;
+                vBinding.SendTimeout = TimeSpan.FromMinutes(1);
+                ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
+                IService proxy = channel.CreateChannel();
+                bool aktualisieren = false;
 
-                            // alles außer DATEN löschen
-                            XmlDocument doc2 = new XmlDocument();
-                            doc2.LoadXml(massnahmedoc.InnerXml);
-                            doc2.SelectSingleNode("WFP").RemoveChild(doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME"));
-                            XmlElement m_node = doc2.CreateElement("MASSNAHME");
-                            doc2.SelectSingleNode("WFP").AppendChild(m_node);
-                            m_node = doc2.CreateElement(GetMassnahmeName(i));
-                            doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(m_node);
-                            XmlNode node = massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectNodes("DS")[j].CloneNode(true);
-                            XmlNode importedNode = doc2.ImportNode(node, true);
-                            if (importedNode.SelectSingleNode("EINSATZFLAECHE_GEO") != null)
+                for (int i = 0; i < massnahmencount; i++)
+                {
+                    if (massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)) == null)
+                    {
+                        XmlElement m_node = massnahmedoc.CreateElement(GetMassnahmeName(i));
+                        massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(m_node);
+                    }
+                    XmlNodeList ds_nodes = massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectNodes("DS");
+                    if (ds_nodes != null)
+                    {
+                        for (int j = 0; j < ds_nodes.Count; j++)
+                        {
+                            if (ds_nodes[j].SelectSingleNode("MARKER").InnerText == "1")
                             {
-                                XmlNodeList geos = importedNode.SelectSingleNode("EINSATZFLAECHE_GEO").SelectNodes("DS_GEO");
-                                for (int n = 0; n < geos.Count; n++)
+                                auswahlPage.AddAppInfo(massnahmedoc);
+
+                                // alles außer DATEN löschen
+                                XmlDocument doc2 = new XmlDocument();
+                                doc2.LoadXml(massnahmedoc.InnerXml);
+                                doc2.SelectSingleNode("WFP").RemoveChild(doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME"));
+                                XmlElement m_node = doc2.CreateElement("MASSNAHME");
+                                doc2.SelectSingleNode("WFP").AppendChild(m_node);
+                                m_node = doc2.CreateElement(GetMassnahmeName(i));
+                                doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").AppendChild(m_node);
+                                XmlNode node = massnahmedoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectNodes("DS")[j].CloneNode(true);
+                                XmlNode importedNode = doc2.ImportNode(node, true);
+                                if (importedNode.SelectSingleNode("EINSATZFLAECHE_GEO") != null)
                                 {
-                                    if (geos[n].SelectSingleNode("TYP").InnerText == "PICTURE")
+                                    XmlNodeList geos = importedNode.SelectSingleNode("EINSATZFLAECHE_GEO").SelectNodes("DS_GEO");
+                                    for (int n = 0; n < geos.Count; n++)
                                     {
-                                        string base64Img = Convert.ToBase64String(DependencyService.Get<IInterfaceMethods>().LoadPicture(geos[n].SelectSingleNode("PICTURE").InnerText));
-                                        geos[n].SelectSingleNode("PICTURE").InnerText = base64Img;
+                                        if (geos[n].SelectSingleNode("TYP").InnerText == "PICTURE")
+                                        {
+                                            string base64Img = Convert.ToBase64String(DependencyService.Get<IInterfaceMethods>().LoadPicture(geos[n].SelectSingleNode("PICTURE").InnerText));
+                                            geos[n].SelectSingleNode("PICTURE").InnerText = base64Img;
+                                        }
                                     }
                                 }
-                            }
 
-                            doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).AppendChild(importedNode);
-                            doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectSingleNode("DS").RemoveChild(doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectSingleNode("DS").SelectSingleNode("MARKER"));
+                                doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).AppendChild(importedNode);
+                                doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectSingleNode("DS").RemoveChild(doc2.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(GetMassnahmeName(i)).SelectSingleNode("DS").SelectSingleNode("MARKER"));
 
-                            string filename = "temp.xml";
-                            string FilePath = Path.Combine(FileSystem.CacheDirectory, filename);
-                            string rc = doc2.OuterXml.Normalize();
-                            string ta = "";
-                            try
-                            {
-                                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", "Sende " + ds_nodes[j].SelectSingleNode("GUID").InnerText);
-                                ta = proxy.postFMP(user, password, version, rc);
-                                if (ta == "")
+                                string filename = "temp.xml";
+                                string FilePath = Path.Combine(FileSystem.CacheDirectory, filename);
+                                string rc = doc2.OuterXml.Normalize();
+                                string ta = "";
+                                try
                                 {
-                                    aktualisieren = true;
-                                    ds_nodes[j].SelectSingleNode("MARKER").InnerText = "2";
+                                    DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", "Sende " + ds_nodes[j].SelectSingleNode("GUID").InnerText);
+                                    ta = proxy.postFMP(user, password, version, rc);
+                                    if (ta == "")
+                                    {
+                                        aktualisieren = true;
+                                        ds_nodes[j].SelectSingleNode("MARKER").InnerText = "2";
+                                    }
+                                    else
+                                    {
+                                        DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", GetErrorMessage(ta));
+                                        DependencyService.Get<IInterfaceMethods>().SaveText($"Log", Path.GetFileName(ds_nodes[j].SelectSingleNode("GUID").InnerText + ".xml"), ta);
+                                    }
                                 }
-                                else
+                                catch (Exception exza)
                                 {
-                                    DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", GetErrorMessage(ta));
-                                    DependencyService.Get<IInterfaceMethods>().SaveText($"Log", Path.GetFileName(ds_nodes[j].SelectSingleNode("GUID").InnerText + ".xml"), ta);
+                                    DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
                                 }
-                            }
-                            catch (Exception exza)
-                            {
-                                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
-                            }
 
+                            }
                         }
                     }
                 }
-            }
-            if (aktualisieren)
-            {
-                DependencyService.Get<IInterfaceMethods>().SaveText("", "Massnahme.xml", FormatXml(massnahmedoc));
-                GetConfig();
-                GetMassnahmen();
-                Page s = ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Detail;
-                Page test = ((NavigationPage)s).CurrentPage;
-                if (test is AuswahlPage)
+                channel.Abort();
+                if (aktualisieren)
                 {
-                    ((AuswahlPage)test).ShowActiveTab(auswahlPage.active);
+                    DependencyService.Get<IInterfaceMethods>().SaveText("", "Massnahme.xml", FormatXml(massnahmedoc));
+                    GetConfig();
+                    GetMassnahmen();
+                    Page s = ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Detail;
+                    Page test = ((NavigationPage)s).CurrentPage;
+                    if (test is AuswahlPage)
+                    {
+                        ((AuswahlPage)test).ShowActiveTab(auswahlPage.active);
+                    }
+                    RefreshStatusBar();
                 }
-                RefreshStatusBar();
             }
-            IsSenden = false;
+            finally
+            {
+                IsSenden = false;
+            }
         }
 
         public static void GetConfig()
@@ -412,9 +420,10 @@ namespace GISApp
             }
             url = url + "/service.svc";
             string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-            string password = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
+            string password = SecureStorage.GetAsync("Passwort").Result ?? "";
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString();
-            BasicHttpBinding vBinding = new BasicHttpBinding();
+            // An https server gets TLS; the default binding takes plain http only.
+            BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
             vBinding.MaxBufferPoolSize = 2147483647;
             vBinding.MaxBufferSize = int.MaxValue;
@@ -442,6 +451,10 @@ namespace GISApp
             {
                 DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
             }
+            finally
+            {
+                channel.Abort();
+            }
         }
 
         public static bool GetLayers()
@@ -457,9 +470,10 @@ namespace GISApp
             }
             url = url + "/service.svc";
             string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-            string password = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
+            string password = SecureStorage.GetAsync("Passwort").Result ?? "";
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString();
-            BasicHttpBinding vBinding = new BasicHttpBinding();
+            // An https server gets TLS; the default binding takes plain http only.
+            BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
             vBinding.MaxBufferPoolSize = 2147483647;
             vBinding.MaxBufferSize = int.MaxValue;
@@ -489,6 +503,10 @@ namespace GISApp
             {
                 DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
             }
+            finally
+            {
+                channel.Abort();
+            }
             return false;
         }
 
@@ -505,9 +523,10 @@ namespace GISApp
             }
             url = url + "/service.svc";
             string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-            string password = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
+            string password = SecureStorage.GetAsync("Passwort").Result ?? "";
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Major.ToString() + "." + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString();
-            BasicHttpBinding vBinding = new BasicHttpBinding();
+            // An https server gets TLS; the default binding takes plain http only.
+            BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
             vBinding.MaxBufferPoolSize = 2147483647;
             vBinding.MaxBufferSize = int.MaxValue;
@@ -593,7 +612,7 @@ namespace GISApp
                         // Gesamtes Dokument speichern
                         DependencyService.Get<IInterfaceMethods>().SaveText("", "Massnahme.xml", FormatXml(massnahmedoc));
                         // Karte aktualisieren (kein Refresh wegen Zoom und Neuladen von nicht benötigtem Content)
-                        mainPage.InitMapObjects();
+                        if (mainPage != null) mainPage.InitMapObjects();
                     }
                     return true;
                 }
@@ -605,6 +624,10 @@ namespace GISApp
             catch (Exception exza)
             {
                 DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
+            }
+            finally
+            {
+                channel.Abort();
             }
 
             return false;

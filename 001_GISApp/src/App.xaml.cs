@@ -63,9 +63,12 @@ namespace GISApp
 			{
 				Current.Properties["Benutzer"] = "";
 			}
-			if (!Current.Properties.ContainsKey("Passwort"))
+			// The password is kept in the device's secure storage; one that an older version saved
+			// in the properties moves there.
+			if (Current.Properties.ContainsKey("Passwort"))
 			{
-				Current.Properties["Passwort"] = "";
+				Xamarin.Essentials.SecureStorage.SetAsync("Passwort", (string)Current.Properties["Passwort"]).Wait();
+				Current.Properties.Remove("Passwort");
 			}
 			if (!Current.Properties.ContainsKey("UseMapCache"))
 			{

@@ -322,6 +322,13 @@ namespace GISApp
                     {
                         for (int i = 0; i < xnds.Count; i++)
                         {
+                            // Older records without a MARKER get "0" here too, as in the tab view.
+                            if (xnds[i].SelectSingleNode("MARKER") == null)
+                            {
+                                XmlElement xn = App.actualdoc.CreateElement("MARKER");
+                                xn.InnerText = "0";
+                                xnds[i].AppendChild(xn);
+                            }
                             // Search text applies only while the search field is visible and not
                             // empty. Otherwise null is passed and only the stored filter applies.
                             string suche = null;
@@ -537,11 +544,13 @@ namespace GISApp
         /// </summary>
         public async Task CreatePdf(int type, int sel)
         {
+            System.IO.FileStream stream = null;
             try
             {
                 Document document = new Document(PageSize.A4);
                 string path = DependencyService.Get<IInterfaceMethods>().GetExportPath("Export", App.GetMassnahmeName(type) + ".pdf");
-                PdfWriter.GetInstance(document, new System.IO.FileStream(path, System.IO.FileMode.Create));
+                stream = new System.IO.FileStream(path, System.IO.FileMode.Create);
+                PdfWriter.GetInstance(document, stream);
                 document.SetMargins(50, 50, 10, 20);
                 // Usable width between the margins. It is the base for all column widths below.
                 float textsize = document.GetRight(0) - document.GetLeft(0);
@@ -666,7 +675,7 @@ namespace GISApp
 
                         int cnt = 0;
 
-                        if (xntab != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE") != null)
+                        if (xntab != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText) != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE") != null)
                         {
                             cnt = xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE").Count;
                         }
@@ -701,6 +710,8 @@ namespace GISApp
             }
             catch (Exception x)
             {
+                // The file is released even when the document could not be finished.
+                stream?.Dispose();
                 DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", x.Message);
                 await UserDialogs.Instance.AlertAsync(x.Message, null);
             }

@@ -89,7 +89,7 @@ namespace GISApp
             }
 
             // Object über komplette Line ziehen, wegen Anordnung Input unterhalb Label
-            for (int i1 = 1; i1 < max; i1++)
+            for (int i1 = 1; i1 <= max; i1++)
             {
                 grids.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50, GridUnitType.Absolute) });
             }
@@ -439,13 +439,9 @@ namespace GISApp
 
                 if (val > 0)
                 {
-                    // Only varchar* and numeric* types consume an entry here, in the same order
-                    // they were added to entries.
-                    if (fn[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("varchar"))
-                    {
-                        ele.InnerText = entries[ientry++].Text;
-                    }
-                    if (fn[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("numeric"))
+                    // Every type but datetime and boolean got an entry, so each consumes one here,
+                    // in the same order they were added to entries.
+                    if (fn[j].SelectSingleNode("DATATYPE").InnerText != "datetime" && fn[j].SelectSingleNode("DATATYPE").InnerText != "boolean")
                     {
                         ele.InnerText = entries[ientry++].Text;
                     }

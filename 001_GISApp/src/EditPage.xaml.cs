@@ -217,7 +217,7 @@ namespace GISApp
                         }
                     }
 
-                    for (int r = 1; r < rows; r++)
+                    for (int r = 1; r <= rows; r++)
                     {
                         grids[i].RowDefinitions.Add(new RowDefinition { Height = new GridLength(50, GridUnitType.Absolute) });
                     }
@@ -807,11 +807,8 @@ namespace GISApp
 
                         if (App.ConvertToInt(nodes[field].SelectSingleNode("DETAIL_ORDER").InnerText) > 0)
                         {
-                            if (nodes[field].SelectSingleNode("DATATYPE").InnerText.StartsWith("varchar"))
-                            {
-                                tmp.InnerText = entries[cntEntry++].Text;
-                            }
-                            if (nodes[field].SelectSingleNode("DATATYPE").InnerText.StartsWith("numeric"))
+                            // Every type but datetime and boolean got an entry.
+                            if (nodes[field].SelectSingleNode("DATATYPE").InnerText != "datetime" && nodes[field].SelectSingleNode("DATATYPE").InnerText != "boolean")
                             {
                                 tmp.InnerText = entries[cntEntry++].Text;
                             }
@@ -1114,8 +1111,10 @@ namespace GISApp
                             node.InnerText = Guid.NewGuid().ToString();
                         }
 
+                        // The copy gets the next number after the last one stored for this category;
+                        // without one it keeps the source's name.
                         XmlNode nameNode = importNode.SelectSingleNode("KOPF").SelectSingleNode("Name");
-                        if (nameNode != null)
+                        if (nameNode != null && Application.Current.Properties.ContainsKey(App.GetMassnahmeName(massnahmetyp)) && (string)Application.Current.Properties[App.GetMassnahmeName(massnahmetyp)] != "")
                         {
                             nameNode.InnerText = App.IncNummer((string)Application.Current.Properties[App.GetMassnahmeName(massnahmetyp)]);
                             Application.Current.Properties[App.GetMassnahmeName(massnahmetyp)] = nameNode.InnerText;

@@ -92,8 +92,12 @@ namespace GISApp
                     {
                         case 1:
                             // Assumes the section holds exactly one cell per layer, as built in
-                            // the constructor. With type 2 no cells exist and no match is found.
+                            // the constructor.
                             found = ((SwitchCell)section.ElementAt(i)).Title == App.layers.Item(j).Attributes["name"].Value;
+                            break;
+                        case 2:
+                            // No cells exist, so every layer keeps its place and its values.
+                            found = i == j;
                             break;
                         case 3:
                             found = ((EntryCell)section.ElementAt(i)).Title == App.layers.Item(j).Attributes["name"].Value;
@@ -119,6 +123,8 @@ namespace GISApp
                             case 2:
                                 break;
                             case 3:
+                                // An entry left without Completed gets the same range check first.
+                                EntrycellOpacity_Completed(section.ElementAt(i), EventArgs.Empty);
                                 xmln[i].Attributes["opacity"].Value = ((EntryCell)section.ElementAt(i)).ValueText;
                                 break;
                         }

@@ -43,7 +43,7 @@ namespace GISApp
 			viewStatus.Content = App.viewStatus;
 
 			entryBenutzer.Text = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-			entryPasswort.Text = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
+			entryPasswort.Text = Xamarin.Essentials.SecureStorage.GetAsync("Passwort").Result ?? "";
 			buttonLink.IsVisible = true;
 
 			IsFirst = first;
@@ -76,7 +76,7 @@ namespace GISApp
 			{
 				return new Xamarin.Forms.Command(async () => {
 					Xamarin.Forms.Application.Current.Properties["Benutzer"] = entryBenutzer.Text;
-					Xamarin.Forms.Application.Current.Properties["Passwort"] = entryPasswort.Text;
+					await Xamarin.Essentials.SecureStorage.SetAsync("Passwort", entryPasswort.Text);
 					await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 
 					Acr.UserDialogs.UserDialogs.Instance.ShowLoading("Empfange...");
@@ -148,6 +148,9 @@ namespace GISApp
 
 					scanPage.OnScanResult += (result) =>
 					{
+						// Only the first result of a scan is taken.
+						if (!scanPage.IsScanning)
+							return;
 						scanPage.IsScanning = false;
 
 						Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
@@ -166,16 +169,16 @@ namespace GISApp
 									{
 										sep = s.IndexOf(';');
 										Xamarin.Forms.Application.Current.Properties["Benutzer"] = s.Substring(0, sep);
-										Xamarin.Forms.Application.Current.Properties["Passwort"] = s.Substring(sep + 1, s.Length - sep - 1);
+										await Xamarin.Essentials.SecureStorage.SetAsync("Passwort", s.Substring(sep + 1, s.Length - sep - 1));
 									}
 									else
 									{
 										Xamarin.Forms.Application.Current.Properties["Benutzer"] = s;
-										Xamarin.Forms.Application.Current.Properties["Passwort"] = "";
+										await Xamarin.Essentials.SecureStorage.SetAsync("Passwort", "");
 									}
 									await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 									entryBenutzer.Text = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
-									entryPasswort.Text = (string)Xamarin.Forms.Application.Current.Properties["Passwort"];
+									entryPasswort.Text = await Xamarin.Essentials.SecureStorage.GetAsync("Passwort");
 								}
 								else
 								{

@@ -442,8 +442,8 @@ namespace GISApp
         {
             try
             {
-                // An index beyond the layer list is ignored. An exception from the request is
-                // swallowed, so the legend simply stays unchanged.
+                // An index beyond the layer list is ignored. An exception from the request
+                // clears the legend image.
                 if (App.customMap.LayersTileTemplate.Count > iLegendIndex)
                 {
                     // The legend URL is derived from the layer's GetMap template. The request
@@ -497,6 +497,8 @@ namespace GISApp
             }
             catch
             {
+                // No legend of another layer stays shown for this one.
+                imgLegend.Source = null;
             }
         }
 

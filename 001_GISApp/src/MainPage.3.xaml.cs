@@ -352,8 +352,13 @@ namespace GISApp
                 BackgroundColor = Color.White,
                 TextColor = Color.Red
             };
+            // A second tap while the page is closing does nothing.
+            bool geschlossen = false;
             btnOk.Clicked += async (s, e) =>
             {
+                if (geschlossen)
+                    return;
+                geschlossen = true;
                 string[] result = new string[2];
                 result[0] = txtBeschreibung.Text;
                 result[1] = txtTooltip.Text;
@@ -371,6 +376,9 @@ namespace GISApp
             };
             btnCancel.Clicked += async (s, e) =>
             {
+                if (geschlossen)
+                    return;
+                geschlossen = true;
                 await navigation.PopModalAsync();
                 tcs.SetResult(null);
             };
@@ -488,9 +496,8 @@ namespace GISApp
                                         return false;
                                     });
 
-                                    // Pushes the progress page and waits until the user cancels
-                                    // there; the task from InputStamm completes only through its
-                                    // cancel button, never when the download finishes.
+                                    // Pushes the progress page and waits until it closes, through
+                                    // its cancel button or when the download ends.
                                     await InputStamm(App.mainPage.Navigation, Title, cachename);
                                 }
                             }
@@ -523,11 +530,12 @@ namespace GISApp
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     // Closes this page when the download loop or another caller sets cancel, as
-                    // well as after the cancel button.
+                    // well as after the cancel button, and ends the task.
                     if (cancel == true)
                     {
                         if (navigation.ModalStack.Count > 0)
                             await navigation.PopModalAsync();
+                        tcs.TrySetResult(new List<string>());
                     }
 
                     // Guards the division below; with count at zero nothing is shown. Example:
@@ -566,7 +574,7 @@ namespace GISApp
                         await navigation.PopModalAsync();
 
                     cancel = true;
-                    tcs.SetResult(result);
+                    tcs.TrySetResult(result);
                 }
             };
             var btnCancel = new BoxView { HeightRequest = 20 };

@@ -38,6 +38,9 @@ namespace GISApp
 
             if (e1 > 180)
                 e1 = e1 - 180 - 180;
+            // Web Mercator tiles end at about 85.0511 degrees north and south.
+            n1 = Math.Min(n1, 85.0511);
+            s1 = Math.Max(s1, -85.0511);
 
             // First pass counts the tiles so progress can be reported as proc against count; it
             // must use the same tile ranges as the download loop below.
@@ -259,6 +262,8 @@ namespace GISApp
             // The connection is closed before a cancelled cache is deleted, so the file is no
             // longer held open when it is removed.
             await database.CloseAsync();
+            foreach (HttpClient client in httpClient)
+                client.Dispose();
             if (cancel)
                 DependencyService.Get<IInterfaceMethods>().FileDelete("Cache", cachename + ".db3");
             // Set to true even after a successful run. Whatever starts the next download has to

@@ -71,9 +71,12 @@ namespace GISApp
                             }
                         }
 
-                        var client = new AsyncFtpClient("ftp.backup.example");
+                        using var client = new AsyncFtpClient("ftp.backup.example");
 
                         client.Credentials = new System.Net.NetworkCredential("FTP_USER", "FTP_PASSWORD");
+                        // The login and the backup go over TLS (explicit FTPS), and the server's
+                        // certificate must be one the device trusts.
+                        client.Config.EncryptionMode = FtpEncryptionMode.Explicit;
                         await client.Connect();
                         string user = (string)Xamarin.Forms.Application.Current.Properties["Benutzer"];
                         await client.CreateDirectory("FMPBackup/" + user);

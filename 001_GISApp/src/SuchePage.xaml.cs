@@ -120,6 +120,7 @@ namespace GISApp
                     {
                         s = _field.VALUES.DATA[i];
                         col = 0;
+                        gridProject.RowDefinitions.Add(new RowDefinition { Height = new GridLength(60, GridUnitType.Absolute) });
                         while (s != "")
                         {
                             int z = s.IndexOf('|');
@@ -134,7 +135,6 @@ namespace GISApp
                                 wert = s;
                                 s = "";
                             }
-                            gridProject.RowDefinitions.Add(new RowDefinition { Height = new GridLength(60, GridUnitType.Absolute) });
                             MyLabel lab = new MyLabel()
                             {
                                 Text = wert,
@@ -146,7 +146,9 @@ namespace GISApp
                             lTap.Tapped += labelTap_Tapped;
                             lab.GestureRecognizers.Add(lTap);
                             gridProject.Children.Add(lab, col, row);
-                            textlength[col] += lab.Text.Length;
+                            // Cells beyond the header's columns have no width share.
+                            if (col < textlength.Length)
+                                textlength[col] += lab.Text.Length;
 
                             col++;
                         }

@@ -181,9 +181,9 @@ namespace GISApp.Droid
             // is never copied again.
             if (!File.Exists(System.IO.Path.Combine(external[0].AbsolutePath, dir, filename)))
             {
-                Stream ss = File.Create(System.IO.Path.Combine(external[0].AbsolutePath, dir, filename));
-                global::Android.App.Application.Context.Assets.Open(filename).CopyTo(ss);
-                ss.Close();
+                using (Stream ss = File.Create(System.IO.Path.Combine(external[0].AbsolutePath, dir, filename)))
+                using (Stream asset = global::Android.App.Application.Context.Assets.Open(filename))
+                    asset.CopyTo(ss);
             }
             // Rebuilds the same path through GetExportPath, which creates the directory again.
             return GetExportPath(dir, filename);
@@ -293,23 +293,25 @@ namespace GISApp.Droid
 
                         ib.SetPixels(pixels, 0, width, 0, 0, width, height);
 
-                        // Every pixel gets the same alpha, opacity*255/100, with integer division.
-                        // For example, 40 gives 102. Any alpha the source already had, including
-                        // fully transparent areas, is replaced by this value.
+                        // Every pixel's own alpha is scaled by the opacity, alpha*opacity/100, with
+                        // integer division. For example, 40 turns 255 into 102, and fully
+                        // transparent areas stay transparent.
                         for (int i = 0; i < ib.Height * ib.Width; i++)
                         {
                             var r = new Color(pixels[i]).R;
                             var gg = new Color(pixels[i]).G;
                             var bb = new Color(pixels[i]).B;
-                            pixels[i] = (int)Color.Argb(cb.opacity*255/100, r, gg, bb);
+                            pixels[i] = (int)Color.Argb(new Color(pixels[i]).A*cb.opacity/100, r, gg, bb);
                         }
                         ib.SetPixels(pixels, 0, ib.Width, 0, 0, ib.Width, ib.Height);
 
                         g.DrawBitmap(ib, 0, 0, null);
+                        ib.Recycle();
                     }
                     else
                     {
                         g.DrawBitmap(b, 0, 0, null);
+                        b.Recycle();
                     }
                 }
                 catch

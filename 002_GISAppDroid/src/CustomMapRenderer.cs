@@ -79,6 +79,8 @@ namespace GISApp.Droid
                 NativeMap.MapClick -= NativeMap_MapClick;
                 NativeMap.InfoWindowClick -= NativeMap_InfoWindowClick;
                 NativeMap.MapLongClick -= NativeMap_MapLongClick;
+                // The new element's map attaches the handlers again in OnMapReady.
+                _mapReady = false;
             }
 
             if (e.NewElement != null)

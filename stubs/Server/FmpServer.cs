@@ -20,8 +20,9 @@ namespace Server
 {
     public static class FmpServer
     {
-        // Settings: Urls (only its port is used, the server listens on 127.0.0.1), Fmp:Data (data folder,
-        // default the Data folder beside the program), Fmp:User, Fmp:Password.
+        // Settings: Urls (only its scheme and port are used, the server listens on 127.0.0.1), Fmp:Data (data
+        // folder, default the Data folder beside the program), Fmp:User, Fmp:Password, Fmp:Certificate (the
+        // PFX file an https server answers with).
         public static WebApplication Build(string[] args)
         {
             WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
@@ -31,7 +32,12 @@ namespace Server
             foreach (string name in new[] { "Config.xml", "Layers.xml" })
                 if (!File.Exists(Path.Combine(data, name))) File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", name), Path.Combine(data, name));
             string user = c["Fmp:User"], password = c["Fmp:Password"];
-            builder.WebHost.ConfigureKestrel(k => { k.Listen(IPAddress.Loopback, new Uri(c["Urls"].Split(';')[0]).Port); k.Limits.MaxRequestBodySize = null; });
+            Uri url = new Uri(c["Urls"].Split(';')[0]);
+            builder.WebHost.ConfigureKestrel(k =>
+            {
+                k.Listen(IPAddress.Loopback, url.Port, o => { if (url.Scheme == "https") o.UseHttps(c["Fmp:Certificate"]); });
+                k.Limits.MaxRequestBodySize = null;
+            });
             builder.Services.AddHttpContextAccessor();
             builder.Services.AddSoapCore();
             builder.Services.AddSingleton<IService>(sp => new FmpService(data, user, password, sp.GetRequiredService<IHttpContextAccessor>()));
@@ -45,9 +51,9 @@ namespace Server
             return app;
         }
 
-        public static WebApplication Start(string url, string dataDir, string user, string password)
+        public static WebApplication Start(string url, string dataDir, string user, string password, string certificate = "")
         {
-            WebApplication app = Build(new[] { "--Urls", url, "--Fmp:Data", dataDir, "--Fmp:User", user, "--Fmp:Password", password });
+            WebApplication app = Build(new[] { "--Urls", url, "--Fmp:Data", dataDir, "--Fmp:User", user, "--Fmp:Password", password, "--Fmp:Certificate", certificate });
             app.Start();
             return app;
         }

@@ -1,7 +1,11 @@
-// Stand-in for Xamarin.Essentials: device values, GPS from GISAPP_GPS, share sheet and launcher copy into $GISAPP_DATA/Shared.
+// Stand-in for Xamarin.Essentials: device values, GPS from GISAPP_GPS, share sheet and launcher copy into $GISAPP_DATA/Shared,
+// secure storage in $GISAPP_DATA/SecureStorage.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -112,5 +116,26 @@ namespace Xamarin.Essentials
     public static class Launcher
     {
         public static Task OpenAsync(OpenFileRequest request) => request.File.Ablegen("Launcher");
+    }
+
+    // The phone's keystore-backed storage: values kept apart from the app's properties, in one file
+    // of the data folder.
+    public static class SecureStorage
+    {
+        static string Datei => Path.Combine(Environment.GetEnvironmentVariable("GISAPP_DATA"), "SecureStorage");
+
+        static Dictionary<string, string> Lesen() => File.Exists(Datei)
+            ? File.ReadAllLines(Datei).Select(z => z.Split('\t')).ToDictionary(t => t[0], t => Encoding.UTF8.GetString(Convert.FromBase64String(t[1])))
+            : new Dictionary<string, string>();
+
+        public static Task<string> GetAsync(string key) => Task.FromResult(Lesen().TryGetValue(key, out string wert) ? wert : null);
+
+        public static Task SetAsync(string key, string value)
+        {
+            Dictionary<string, string> werte = Lesen();
+            werte[key] = value;
+            File.WriteAllLines(Datei, werte.Select(w => w.Key + "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(w.Value))));
+            return Task.CompletedTask;
+        }
     }
 }

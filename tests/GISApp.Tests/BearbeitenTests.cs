@@ -119,14 +119,17 @@ namespace GISApp.Tests
             Assert.Equal(new[] { "45", DateTime.Today.ToString("yyyyMMdd") }, new[] { zeile[1]["ANZAHL"].InnerText, zeile[1]["PFLANZDATUM"].InnerText });
         }
 
+        // Without a stored number (no record of the category was made on this device) a copy keeps the name.
         [Theory]
-        [InlineData("Speichern und Kopie", "Ja", "Massnahme.xml", "P-2", "Pflanzung")]
-        [InlineData("Vorlage erstellen", "Nein", "Vorlage.xml", "", "Pflanzung - Vorlage")]
-        public void KopieUndVorlageErstellen(string befehl, string kartenelemente, string datei, string name, string titel)
+        [InlineData("Speichern und Kopie", "Ja", "Massnahme.xml", "P-2", "Pflanzung", "P-1")]
+        [InlineData("Speichern und Kopie", "Nein", "Massnahme.xml", "P-1", "Pflanzung", null)]
+        [InlineData("Vorlage erstellen", "Nein", "Vorlage.xml", "", "Pflanzung - Vorlage", "P-1")]
+        public void KopieUndVorlageErstellen(string befehl, string kartenelemente, string datei, string name, string titel, string nummer)
         {
             string geo = "<PFLANZEN /><EINSATZFLAECHE_GEO><DS_GEO><GUID>g-1</GUID><TYP>POINT</TYP><BESCHREIBUNG /><GEO>Point (11.5 48.5)</GEO><SRID>4326</SRID></DS_GEO></EINSATZFLAECHE_GEO>";
             Testgeraet.StarteMitDaten(server, $"<PFLANZUNG>{Ds("P-1", rest: geo)}</PFLANZUNG>");
-            DeviceScreen.Invoke(() => Application.Current.Properties["PFLANZUNG"] = "P-1");
+            if (nummer != null)
+                DeviceScreen.Invoke(() => Application.Current.Properties["PFLANZUNG"] = nummer);
             Menue("Gerät");
             DeviceScreen.Tap("P-1");
 
@@ -141,6 +144,33 @@ namespace GISApp.Tests
             Assert.Null(kopie.SelectSingleNode(".//DS_GEO[GUID='g-1']"));
             Assert.NotNull(Datei("Massnahme.xml").SelectSingleNode("//DS[KOPF/Name='P-1']//DS_GEO[GUID='g-1']"));
             Assert.Equal((titel, name), (DeviceScreen.CurrentPage.Title, Nummer));
+            Assert.Empty(DeviceScreen.Errors);
+        }
+
+        // A field type the form shows in an entry but that is neither varchar nor numeric (here float and int)
+        // keeps its own value, in the record's tab and in a table row, and the fields after it keep theirs.
+        [Fact]
+        public void AndereDatentypenWerdenGespeichert()
+        {
+            Testgeraet.StarteAngemeldet(server);
+            File.WriteAllText(Testgeraet.Datei("Config.xml"), File.ReadAllText(Testgeraet.Datei("Config.xml")).Replace("numeric(10,2)", "float").Replace("numeric(8)", "int"));
+            Testgeraet.Starte(Testgeraet.Daten);
+            NeueMassnahme();
+            DeviceScreen.Enter("Nummer", "T-1");
+            DeviceScreen.Enter("Revier", "Nordwald");
+            DeviceScreen.Enter("Fläche (ha)", "2,5");
+            DeviceScreen.Enter("Bemerkung", "Hang");
+            DeviceScreen.Tap("Pflanzen");
+            DeviceScreen.Tap("Hinzufügen");
+            DeviceScreen.Tap("Luppe.png");
+            DeviceScreen.Tap("Eiche");
+            DeviceScreen.Enter("Anzahl", "40");
+            DeviceScreen.Tap("Save.png");
+            DeviceScreen.Tap("Save.png");
+
+            XmlNode ds = Datei("Massnahme.xml").SelectSingleNode("//DS[KOPF/Name='T-1']");
+            Assert.Equal(new[] { "2,5", "Hang" }, new[] { ds.SelectSingleNode("KOPF/FLAECHE").InnerText, ds.SelectSingleNode("KOPF/BEMERKUNG").InnerText });
+            Assert.Equal(new[] { "Eiche", "40" }, new[] { ds.SelectSingleNode("PFLANZEN/DS_TABLE/BAUMART").InnerText, ds.SelectSingleNode("PFLANZEN/DS_TABLE/ANZAHL").InnerText });
         }
 
         [Fact]

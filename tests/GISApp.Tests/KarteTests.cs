@@ -193,8 +193,11 @@ namespace GISApp.Tests
             DeviceScreen.Tap("Text.png");
             DeviceScreen.Enter("Beschreibung:", "neu");
             DeviceScreen.Enter("Tooltip:", "Tipp");
-            DeviceScreen.Tap("Ok");
+            // Two quick taps on Ok: the second lands while the box is closing.
+            DeviceScreen.Invoke(() => { var ok = (Button)DeviceScreen.Find("Ok"); ok.SendClicked(); ok.SendClicked(); });
+            DeviceScreen.Idle();
 
+            Assert.Empty(DeviceScreen.Errors);
             XmlNode geo = DsGeo().Single();
             Assert.Equal(new[] { typ, wkt, "neu", "Tipp" }, new[] { Wert(geo, "TYP"), Wert(geo, "GEO"), Wert(geo, "BESCHREIBUNG"), Wert(geo, "TOOLTIP") });
             Assert.False(DeviceScreen.Invoke(() => DeviceScreen.Map.Markers.Any(m => m.Draggable)));

@@ -121,7 +121,8 @@ namespace GISApp.Tests
             Assert.Equal("true", Layer(Schutz).GetAttribute("checked"));
             // Third layer: id 3, z-index 4; the server gives its tiles only with the login.
             Tile kachel = Ebene(4).GetTile(8800, 5620, 14);
-            Assert.Equal(127, Pixel(kachel.Data).Alpha);
+            // The server's tile is translucent inside (alpha 80); at opacity 50 it keeps half of that.
+            Assert.Equal(40, Pixel(kachel.Data).Alpha);
 
             Overlay(Schutz, false);
 
@@ -146,6 +147,21 @@ namespace GISApp.Tests
 
             Assert.Equal("40", Layer(Wald).GetAttribute("opacity"));
             Assert.Equal(40, App.customMap.LayersTileTemplate.Single().opacity);
+        }
+
+        // A LayersPage without cells (type 2) writes the layers back unchanged.
+        [Fact]
+        public void LayersPageOhneZellenBehaeltDieLayer()
+        {
+            Testgeraet.StarteAngemeldet(server);
+            DeviceScreen.Invoke(() => ((FlyoutPage)Application.Current.MainPage).Detail.Navigation.PushAsync(new LayersPage(2)));
+            DeviceScreen.Idle();
+
+            DeviceScreen.Back();
+
+            Assert.Empty(DeviceScreen.Errors);
+            Assert.Equal(new[] { Wald, Wege, Schutz }, Layer(Wald).ParentNode.ChildNodes.Cast<XmlElement>().Select(l => l.GetAttribute("name")));
+            Assert.Equal(3, DeviceScreen.Invoke(() => App.layers.Count));
         }
 
         [Fact]
@@ -402,16 +418,19 @@ namespace GISApp.Tests
             Assert.Equal(new SKColor(153, 0, 102), Pixel(kachel, 10, 200));
         }
 
+        // The opacity scales each pixel's own alpha, so transparent parts stay transparent.
         [Theory]
-        [InlineData(40, 102)]
-        [InlineData(0, 0)]
-        [InlineData(100, 255)]
-        [InlineData(160, 255)]
-        public void CreateTileTransparenzInProzent(int opacity, byte alpha)
+        [InlineData(255, 40, 102)]
+        [InlineData(255, 0, 0)]
+        [InlineData(255, 100, 255)]
+        [InlineData(255, 160, 255)]
+        [InlineData(0, 40, 0)]
+        [InlineData(200, 50, 100)]
+        public void CreateTileTransparenzInProzent(byte quellAlpha, int opacity, byte alpha)
         {
             Testgeraet.Starte();
-            using var quelle = new SKBitmap(256, 256);
-            quelle.Erase(new SKColor(200, 30, 10));
+            using var quelle = new SKBitmap(256, 256, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            quelle.Erase(new SKColor(200, 30, 10, quellAlpha));
             byte[] png = quelle.Encode(SKEncodedImageFormat.Png, 100).ToArray();
 
             byte[] kachel = DependencyService.Get<IInterfaceMethods>().CreateTile(new List<CacheBytes> { new CacheBytes { bytes = png, opacity = opacity } });

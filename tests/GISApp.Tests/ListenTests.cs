@@ -38,10 +38,11 @@ namespace GISApp.Tests
             DeviceScreen.Tap(eintrag);
         }
 
+        // S-1 is an older record without MARKER, which the combined view counts as stored on the device.
         [Fact]
         public void MenueZeigtListenUndSuche()
         {
-            Testgeraet.StarteMitDaten(server, $"<PFLANZUNG>{Ds("P-1")}{Ds("P-2", "1")}{Ds("P-3", "2")}</PFLANZUNG><SCHADEN>{Ds("S-1")}</SCHADEN>",
+            Testgeraet.StarteMitDaten(server, $"<PFLANZUNG>{Ds("P-1")}{Ds("P-2", "1")}{Ds("P-3", "2")}</PFLANZUNG><SCHADEN>{Ds("S-1").Replace("<MARKER>0</MARKER>", "")}</SCHADEN>",
                 $"<PFLANZUNG>{Ds("V-1")}</PFLANZUNG>");
 
             string[] listen = new[] { "Gerät", "Server", "Postausgang", "Vorlagen" }

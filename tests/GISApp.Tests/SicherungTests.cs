@@ -15,16 +15,18 @@ using ZXing.Net.Mobile.Forms;
 namespace GISApp.Tests
 {
     /// <summary>
-    /// Debian's pyftpdlib on 127.0.0.1:21 (ftp.backup.example points there through /etc/hosts) with the code's user.
+    /// Debian's pyftpdlib with explicit TLS (stubs/Ftp/ftps.py) on 127.0.0.1:21 (ftp.backup.example points there
+    /// through /etc/hosts) with the code's user and a certificate for ftp.backup.example that the device trusts.
     /// </summary>
     public sealed class FtpServer : IDisposable
     {
         public readonly string Ordner = Testgeraet.NeuerOrdner();
+        readonly Zertifikat zertifikat = new Zertifikat("ftp.backup.example");
         readonly Process prozess;
 
         public FtpServer(string passwort = "FTP_PASSWORD")
         {
-            var start = new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p 21 -w -d {Ordner} -u FTP_USER -P {passwort}")
+            var start = new ProcessStartInfo("/usr/bin/python3", $"{Path.Combine(AppContext.BaseDirectory, "ftps.py")} {Ordner} FTP_USER {passwort} {zertifikat.Pem}")
             { RedirectStandardOutput = true, RedirectStandardError = true };
             prozess = Process.Start(start);
             prozess.BeginOutputReadLine();
@@ -41,6 +43,7 @@ namespace GISApp.Tests
         {
             prozess.Kill(true);
             prozess.WaitForExit();
+            zertifikat.Dispose();
         }
     }
 
@@ -200,8 +203,10 @@ namespace GISApp.Tests
             Assert.Equal(serverUrl, Application.Current.Properties["Server"]);
             Assert.Equal(benutzer, ((Entry)DeviceScreen.Find("entryBenutzer")).Text);
             Assert.Equal(passwort, ((Entry)DeviceScreen.Find("entryPasswort")).Text);
+            // The password goes to the secure storage, not into the properties file.
             if (code.Contains(';'))
-                Assert.Equal(new object[] { benutzer, passwort }, new[] { Application.Current.Properties["Benutzer"], Application.Current.Properties["Passwort"] });
+                Assert.Equal(new object[] { benutzer, passwort }, new[] { Application.Current.Properties["Benutzer"], Xamarin.Essentials.SecureStorage.GetAsync("Passwort").Result });
+            Assert.DoesNotContain("Passwort", File.ReadAllText(Testgeraet.Datei("PropertyStore.forms")));
         }
 
         [Fact]

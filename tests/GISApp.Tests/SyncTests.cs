@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using Microsoft.AspNetCore.Builder;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -138,6 +139,47 @@ namespace GISApp.Tests
 
             Assert.Equal("2", Geraet(guid).SelectSingleNode("MARKER").InnerText);
             Assert.Equal("Postausgang (0)", Postausgang);
+        }
+
+        // A picture that can't be read stops the send with an error; once it can, the next send goes out.
+        [Fact]
+        public void FehlgeschlagenesSendenSperrtWeiteresSendenNicht()
+        {
+            string guid = Guid.NewGuid().ToString(), bild = Path.Combine(Testgeraet.NeuerOrdner(), "foto.jpg");
+            StarteMit(Datensatz(guid, "F-1", "1", bild, Guid.NewGuid().ToString()));
+            DeviceScreen.OpenMenu();
+            DeviceScreen.Tap("Postausgang");
+
+            DeviceScreen.Tap("Upload.png");
+            Assert.IsType<FileNotFoundException>(Assert.Single(DeviceScreen.Errors));
+            Assert.Equal("1", Geraet(guid).SelectSingleNode("MARKER").InnerText);
+            File.WriteAllBytes(bild, Bild);
+            DeviceScreen.Tap("Upload.png");
+
+            Assert.Equal("2", Geraet(guid).SelectSingleNode("MARKER").InnerText);
+            Assert.NotNull(AufServer(guid));
+        }
+
+        // An https server is reached over TLS with a certificate the phone trusts.
+        [Fact]
+        public void AnmeldungUeberHttps()
+        {
+            using var zertifikat = new Zertifikat("127.0.0.1");
+            WebApplication https = global::Server.FmpServer.Start("https://127.0.0.1:0", server.Daten, Serverfixture.Benutzer, Serverfixture.Passwort, zertifikat.Pfx);
+            try
+            {
+                Testgeraet.Starte();
+                DeviceScreen.Tap("Service einstellen");
+                DeviceScreen.Answer(https.Urls.First());
+                DeviceScreen.Enter("entryBenutzer", Serverfixture.Benutzer);
+                DeviceScreen.Enter("entryPasswort", Serverfixture.Passwort);
+                DeviceScreen.Tap("Save.png");
+
+                Assert.StartsWith("https://", https.Urls.First());
+                Assert.IsType<MainPage>(DeviceScreen.CurrentPage);
+                Assert.True(File.Exists(Testgeraet.Datei("Layers.xml")));
+            }
+            finally { https.StopAsync().Wait(); }
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -28,6 +31,41 @@ namespace GISApp.Tests
         }
 
         public void Dispose() => Server.StopAsync().Wait();
+    }
+
+    /// <summary>
+    /// A self-signed server certificate for a host name or address, trusted in this process (the user's root
+    /// store) until disposed, as a certificate the phone trusts; Pfx and Pem are files with it and its key.
+    /// </summary>
+    public sealed class Zertifikat : IDisposable
+    {
+        public readonly string Pfx = Path.Combine(Testgeraet.NeuerOrdner(), "server.pfx");
+        public readonly string Pem = Path.Combine(Testgeraet.NeuerOrdner(), "server.pem");
+        readonly X509Certificate2 zertifikat;
+
+        public Zertifikat(string host)
+        {
+            using RSA schluessel = RSA.Create(2048);
+            var anfrage = new CertificateRequest("CN=" + host, schluessel, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var namen = new SubjectAlternativeNameBuilder();
+            if (IPAddress.TryParse(host, out IPAddress adresse)) namen.AddIpAddress(adresse); else namen.AddDnsName(host);
+            anfrage.CertificateExtensions.Add(namen.Build());
+            anfrage.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            using X509Certificate2 selbst = anfrage.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            File.WriteAllBytes(Pfx, selbst.Export(X509ContentType.Pfx));
+            File.WriteAllText(Pem, selbst.ExportCertificatePem() + "\n" + schluessel.ExportPkcs8PrivateKeyPem() + "\n");
+            zertifikat = X509CertificateLoader.LoadCertificate(selbst.RawData);
+            using var speicher = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            speicher.Open(OpenFlags.ReadWrite);
+            speicher.Add(zertifikat);
+        }
+
+        public void Dispose()
+        {
+            using var speicher = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            speicher.Open(OpenFlags.ReadWrite);
+            speicher.Remove(zertifikat);
+        }
     }
 
     [CollectionDefinition("App")]
