@@ -23,7 +23,7 @@ namespace GISApp
             catch { dt = DateTime.MinValue; }
             return dt;
         }
-        public static DateTime? ConvertStringToDate(string customer)
+        public static DateTime? ConvertStringToDate(string datum)
         {
 
             try
@@ -31,11 +31,11 @@ namespace GISApp
                 // Expects yyyyMMdd, e.g. "20240302" gives 2 March 2024. Any other length gives
                 // null, and an impossible date makes the constructor throw, which the catch turns
                 // into null.
-                if (customer.Length == 8)
+                if (datum.Length == 8)
                 {
-                    int year = ConvertToInt(customer.Substring(0, 4));
-                    int month = ConvertToInt(customer.Substring(4, 2));
-                    int day = ConvertToInt(customer.Substring(6, 2));
+                    int year = ConvertToInt(datum.Substring(0, 4));
+                    int month = ConvertToInt(datum.Substring(4, 2));
+                    int day = ConvertToInt(datum.Substring(6, 2));
                     return new DateTime(year, month, day);
                 }
                 return null;
@@ -45,16 +45,16 @@ namespace GISApp
                 return null;
             }
         }
-        public static DateTime ConvertStringToDateNoNull(string customer)
+        public static DateTime ConvertStringToDateNoNull(string datum)
         {
 
             try
             {
-                if (customer.Length == 8)
+                if (datum.Length == 8)
                 {
-                    int year = ConvertToInt(customer.Substring(0, 4));
-                    int month = ConvertToInt(customer.Substring(4, 2));
-                    int day = ConvertToInt(customer.Substring(6, 2));
+                    int year = ConvertToInt(datum.Substring(0, 4));
+                    int month = ConvertToInt(datum.Substring(4, 2));
+                    int day = ConvertToInt(datum.Substring(6, 2));
                     return new DateTime(year, month, day);
                 }
                 // Unlike ConvertStringToDate, bad input falls back to the current time, so callers
@@ -66,15 +66,15 @@ namespace GISApp
                 return DateTime.Now;
             }
         }
-        public static string ConvertDateToString(string customer)
+        public static string ConvertDateToString(string datum)
         {
             try
             {
                 // Reorders yyyyMMdd into dd.MM.yyyy; input shorter than 8 characters throws and
                 // yields "".
-                string tage = customer.Substring(6, 2);
-                string monate = customer.Substring(4, 2);
-                string jahr = customer.Substring(0, 4);
+                string tage = datum.Substring(6, 2);
+                string monate = datum.Substring(4, 2);
+                string jahr = datum.Substring(0, 4);
 
                 return tage + "." + monate + "." + jahr;
             }
