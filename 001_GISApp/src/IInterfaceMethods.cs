@@ -9,7 +9,7 @@ namespace GISApp
     public interface IInterfaceMethods
     {
         string GetExportPath(string dir, string filename);
-        void Backup(string srcdir, string serfilename, string dstdir, string dstfilename);
+        void Backup(string srcdir, string srcfilename, string dstdir, string dstfilename);
         bool FileExists(string dir, string filename);
         void FileDelete(string dir, string filename);
         void SaveText(string dir, string filename, string text);
