@@ -308,9 +308,9 @@ namespace GISApp
                 // An https server gets TLS; the default binding takes plain http only.
                 BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
                 EndpointAddress vEndPoint = new EndpointAddress($"{url}");
-                vBinding.MaxBufferPoolSize = 2147483647;
+                vBinding.MaxBufferPoolSize = int.MaxValue;
                 vBinding.MaxBufferSize = int.MaxValue;
-                vBinding.MaxReceivedMessageSize = 2147483647;
+                vBinding.MaxReceivedMessageSize = int.MaxValue;
                 vBinding.SendTimeout = TimeSpan.FromMinutes(1);
                 ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
                 IService proxy = channel.CreateChannel();
@@ -425,9 +425,9 @@ namespace GISApp
             // An https server gets TLS; the default binding takes plain http only.
             BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
-            vBinding.MaxBufferPoolSize = 2147483647;
+            vBinding.MaxBufferPoolSize = int.MaxValue;
             vBinding.MaxBufferSize = int.MaxValue;
-            vBinding.MaxReceivedMessageSize = 2147483647;
+            vBinding.MaxReceivedMessageSize = int.MaxValue;
             vBinding.SendTimeout = TimeSpan.FromMinutes(1);
             ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
             IService proxy = channel.CreateChannel();
@@ -475,9 +475,9 @@ namespace GISApp
             // An https server gets TLS; the default binding takes plain http only.
             BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
-            vBinding.MaxBufferPoolSize = 2147483647;
+            vBinding.MaxBufferPoolSize = int.MaxValue;
             vBinding.MaxBufferSize = int.MaxValue;
-            vBinding.MaxReceivedMessageSize = 2147483647;
+            vBinding.MaxReceivedMessageSize = int.MaxValue;
             vBinding.SendTimeout = TimeSpan.FromMinutes(1);
             ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
             IService proxy = channel.CreateChannel();
@@ -528,9 +528,9 @@ namespace GISApp
             // An https server gets TLS; the default binding takes plain http only.
             BasicHttpBinding vBinding = new BasicHttpBinding(url.StartsWith("https://") ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None);
             EndpointAddress vEndPoint = new EndpointAddress($"{url}");
-            vBinding.MaxBufferPoolSize = 2147483647;
+            vBinding.MaxBufferPoolSize = int.MaxValue;
             vBinding.MaxBufferSize = int.MaxValue;
-            vBinding.MaxReceivedMessageSize = 2147483647;
+            vBinding.MaxReceivedMessageSize = int.MaxValue;
             vBinding.SendTimeout = TimeSpan.FromMinutes(1);
             ChannelFactory<IService> channel = new ChannelFactory<IService>(vBinding, vEndPoint);
             IService proxy = channel.CreateChannel();
