@@ -377,9 +377,9 @@ namespace GISApp
                                         DependencyService.Get<IInterfaceMethods>().SaveText($"Log", Path.GetFileName(ds_nodes[j].SelectSingleNode("GUID").InnerText + ".xml"), ta);
                                     }
                                 }
-                                catch (Exception exza)
+                                catch (Exception ex)
                                 {
-                                    DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
+                                    DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", ex.Message);
                                 }
 
                             }
@@ -447,9 +447,9 @@ namespace GISApp
                     DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", error);
                 }
             }
-            catch (Exception exza)
+            catch (Exception ex)
             {
-                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
+                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", ex.Message);
             }
             finally
             {
@@ -499,9 +499,9 @@ namespace GISApp
                     DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", error);
                 }
             }
-            catch (Exception exza)
+            catch (Exception ex)
             {
-                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
+                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", ex.Message);
             }
             finally
             {
@@ -621,9 +621,9 @@ namespace GISApp
                     DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", error);
                 }
             }
-            catch (Exception exza)
+            catch (Exception ex)
             {
-                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", exza.Message);
+                DependencyService.Get<IInterfaceMethods>().WriteLog("Log", "log.txt", ex.Message);
             }
             finally
             {
