@@ -393,10 +393,10 @@ namespace GISApp
                     GetConfig();
                     GetMassnahmen();
                     Page s = ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Detail;
-                    Page test = ((NavigationPage)s).CurrentPage;
-                    if (test is AuswahlPage)
+                    Page currentPage = ((NavigationPage)s).CurrentPage;
+                    if (currentPage is AuswahlPage)
                     {
-                        ((AuswahlPage)test).ShowActiveTab(auswahlPage.active);
+                        ((AuswahlPage)currentPage).ShowActiveTab(auswahlPage.active);
                     }
                     RefreshStatusBar();
                 }
