@@ -374,15 +374,15 @@ namespace GISApp
 				}
 
 				string sourceLayers = "";
-				var layers = strLayerUrl.IndexOf("&LAYERS=");
+				var layersPos = strLayerUrl.IndexOf("&LAYERS=");
 				var ii = 0;
 				// Copies the LAYERS value character by character up to the next '&' or the end.
 				// An overlay without LAYERS, such as a tile template, has nothing to query.
-				if (layers < 0)
+				if (layersPos < 0)
 					return;
-				while (layers + 8 + ii < strLayerUrl.Length && strLayerUrl[layers + 8 + ii] != '&')
+				while (layersPos + 8 + ii < strLayerUrl.Length && strLayerUrl[layersPos + 8 + ii] != '&')
 				{
-					sourceLayers += strLayerUrl[layers + 8 + ii++];
+					sourceLayers += strLayerUrl[layersPos + 8 + ii++];
 				}
 				strLayerUrl = strLayerUrl + "&QUERY_LAYERS=" + sourceLayers + "&INFO_FORMAT=text/html&I=128&J=128";
 				await mainPage.Navigation.PushAsync(new FeatureInfoPage(strLayerUrl), true);
