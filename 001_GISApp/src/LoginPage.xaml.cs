@@ -61,9 +61,7 @@ namespace GISApp
 
 					if (!(string.IsNullOrEmpty(erg)))
 					{
-						string server_neu = erg;
-
-						Xamarin.Forms.Application.Current.Properties["Server"] = server_neu;
+						Xamarin.Forms.Application.Current.Properties["Server"] = erg;
 						await Xamarin.Forms.Application.Current.SavePropertiesAsync();
 					}
 				});
