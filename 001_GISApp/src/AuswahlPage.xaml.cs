@@ -553,7 +553,7 @@ namespace GISApp
                 PdfWriter.GetInstance(document, stream);
                 document.SetMargins(50, 50, 10, 20);
                 // Usable width between the margins. It is the base for all column widths below.
-                float textsize = document.GetRight(0) - document.GetLeft(0);
+                float textwidth = document.GetRight(0) - document.GetLeft(0);
 
                 iTextSharp.text.Font head = null;
                 iTextSharp.text.Font text = null;
@@ -576,7 +576,7 @@ namespace GISApp
                 // The union selects both ordinary tabs and table tabs of the category, returned in
                 // document order.
                 XmlNodeList tabnodes = App.configdoc.SelectNodes("WFP/CONFIG/" + App.GetMassnahmeName(type) + "/TAB | WFP/CONFIG/" + App.configdoc.SelectSingleNode("WFP").SelectSingleNode("CONFIG").ChildNodes[type].Name + "/TAB_TABLE");
-                XmlNode xntab = App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(type)).SelectNodes("DS")[sel];
+                XmlNode ds = App.actualdoc.SelectSingleNode("WFP").SelectSingleNode("MASSNAHME").SelectSingleNode(App.GetMassnahmeName(type)).SelectNodes("DS")[sel];
                 for (int i = 0; i < tabnodes.Count; i++)
                 {
                     p = new Paragraph();
@@ -591,7 +591,7 @@ namespace GISApp
 
                         // Ordinary tabs print as caption/value pairs, with a quarter of the width
                         // for the caption and three quarters for the value.
-                        PdfPTable table = new PdfPTable(new float[] { textsize * 0.25f, textsize * 0.75f });
+                        PdfPTable table = new PdfPTable(new float[] { textwidth * 0.25f, textwidth * 0.75f });
                         table.WidthPercentage = 100;
                         table.HorizontalAlignment = Element.ALIGN_LEFT;
                         table.DefaultCell.Border = Rectangle.NO_BORDER;
@@ -619,9 +619,9 @@ namespace GISApp
                                 // an empty borderless cell to keep the pair.
                                 table.AddCell(cell);
 
-                                if (xntab != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText) != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectSingleNode(fieldnodes[j].SelectSingleNode("NAME").InnerText) != null)
+                                if (ds != null && ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText) != null && ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectSingleNode(fieldnodes[j].SelectSingleNode("NAME").InnerText) != null)
                                 {
-                                    cell = new PdfPCell(new Phrase(xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectSingleNode(fieldnodes[j].SelectSingleNode("NAME").InnerText).InnerText, text));
+                                    cell = new PdfPCell(new Phrase(ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectSingleNode(fieldnodes[j].SelectSingleNode("NAME").InnerText).InnerText, text));
                                     cell.Border = Rectangle.NO_BORDER;
                                 }
 
@@ -633,7 +633,7 @@ namespace GISApp
                     if (tabnodes[i].Name == "TAB_TABLE")
                     {
                         // The column count is the highest DETAIL_ORDER. For example, orders 1, 2
-                        // and 3 give three columns of width textsize/3 each.
+                        // and 3 give three columns of width textwidth/3 each.
                         int columnnums = 0;
                         for (int j = 0; j < fieldnodes.Count; j++)
                         {
@@ -643,12 +643,12 @@ namespace GISApp
                                 columnnums = k;
                             }
                         }
-                        float[] coltitle = new float[columnnums];
-                        for (int j = 0; j < coltitle.Length; j++)
+                        float[] colwidths = new float[columnnums];
+                        for (int j = 0; j < colwidths.Length; j++)
                         {
-                            coltitle[j] = textsize / coltitle.Length;
+                            colwidths[j] = textwidth / colwidths.Length;
                         }
-                        PdfPTable table = new PdfPTable(coltitle);
+                        PdfPTable table = new PdfPTable(colwidths);
                         table.WidthPercentage = 100;
                         table.HorizontalAlignment = Element.ALIGN_LEFT;
                         table.DefaultCell.Border = Rectangle.NO_BORDER;
@@ -675,9 +675,9 @@ namespace GISApp
 
                         int cnt = 0;
 
-                        if (xntab != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText) != null && xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE") != null)
+                        if (ds != null && ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText) != null && ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE") != null)
                         {
-                            cnt = xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE").Count;
+                            cnt = ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE").Count;
                         }
                         // Each DS_TABLE entry becomes one row of bordered cells, in the same field
                         // order as the header.
@@ -687,7 +687,7 @@ namespace GISApp
                             {
                                 if (App.ConvertToInt(fieldnodes[k].SelectSingleNode("DETAIL_ORDER").InnerText) > 0)
                                 {
-                                    PdfPCell cell = new PdfPCell(new Phrase(xntab.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE")[j].SelectSingleNode(fieldnodes[k].SelectSingleNode("NAME").InnerText).InnerText, text));
+                                    PdfPCell cell = new PdfPCell(new Phrase(ds.SelectSingleNode(tabnodes[i].SelectSingleNode("NAME").InnerText).SelectNodes("DS_TABLE")[j].SelectSingleNode(fieldnodes[k].SelectSingleNode("NAME").InnerText).InnerText, text));
                                     cell.Border = Rectangle.TOP_BORDER;
 
                                     table.AddCell(cell);
