@@ -88,8 +88,7 @@ namespace GISApp
             itemNeu = new ToolbarItem { Order = ToolbarItemOrder.Secondary, IconImageSource = "Neu.png", Priority = 0, Command = cmdNeu };
             ToolbarItems.Add(itemNeu);
 
-            ToolbarItem ti = new ToolbarItem { Order = ToolbarItemOrder.Secondary, IconImageSource = "Map.png", Priority = 0, Command = cmdMap };
-            ToolbarItems.Add(ti);
+            ToolbarItems.Add(new ToolbarItem { Order = ToolbarItemOrder.Secondary, IconImageSource = "Map.png", Priority = 0, Command = cmdMap });
             ToolbarItems.Add(new ToolbarItem { Order = ToolbarItemOrder.Secondary, Text = "Alles teilen", Priority = 0, Command = cmdAllesTeilen });
 
             // Both documents are loaded before any tab is shown, because ShowActiveTab and the tap

@@ -27,15 +27,13 @@ namespace GISApp
         {
             InitializeComponent();
 
-            var i = new ToolbarItem
+            ToolbarItems.Add(new ToolbarItem
             {
                 Order = ToolbarItemOrder.Primary,
                 IconImageSource = "Save.png",
                 Priority = 0,
                 Command = cmdSpeichern
-            };
-
-            ToolbarItems.Add(i);
+            });
 
             data = datanode;            // alle Datensätze
             index = idx;                // Index des entsprechenden Datensatzes
