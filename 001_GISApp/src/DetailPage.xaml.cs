@@ -19,7 +19,7 @@ namespace GISApp
         private List<MyEntry> entries;
         private List<MyDatePicker> pickers;
         private List<MyCheckBox> checkboxes;
-        Grid grids;
+        Grid grid;
         private XmlNode config;
         private XmlNode data;
 
@@ -61,12 +61,12 @@ namespace GISApp
             }
 
             gridTab.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            grids = new Grid()
+            grid = new Grid()
             {
                 BackgroundColor = Color.White
             };
 
-            stackgrids.Children.Add(grids);
+            stackgrids.Children.Add(grid);
 
             // XML DataSet projekt durchlaufen
             can = config.SelectSingleNode("CAPTION");
@@ -89,7 +89,7 @@ namespace GISApp
             // Object über komplette Line ziehen, wegen Anordnung Input unterhalb Label
             for (int i1 = 1; i1 <= max; i1++)
             {
-                grids.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50, GridUnitType.Absolute) });
+                grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(50, GridUnitType.Absolute) });
             }
 
 
@@ -156,7 +156,7 @@ namespace GISApp
                     StackLayout stackGrid = new StackLayout() { Orientation = StackOrientation.Horizontal };
                     stackGrid.BackgroundColor = Color.White;
 
-                    grids.Children.Add(stackGrid, 0, val - 1);
+                    grid.Children.Add(stackGrid, 0, val - 1);
 
                     // With an empty caption no label is added, and the input sits alone in its
                     // row.
