@@ -41,8 +41,7 @@ namespace GISApp
 
             // The config must contain CAPTION. Without it, InnerText is read from null and the
             // page cannot be built.
-            XmlNode can = config.SelectSingleNode("CAPTION");
-            Title = can.InnerText;
+            Title = config.SelectSingleNode("CAPTION").InnerText;
 
             // BoxView einfügen als Abstand
             stackgrids.Children.Add(new BoxView() { HeightRequest = 20 });
@@ -69,8 +68,6 @@ namespace GISApp
             stackgrids.Children.Add(grid);
 
             // XML DataSet projekt durchlaufen
-            can = config.SelectSingleNode("CAPTION");
-
             // alle FIELD
             XmlNodeList fn = config.SelectNodes("FIELD");
 
@@ -376,7 +373,6 @@ namespace GISApp
             if (ds == null)
             {
                 // neuen Datensatz anlegen
-                XmlNode newds;
                 // A new record is appended as the last DS_TABLE, so its index is Count - 1.
                 ele = App.actualdoc.CreateElement("DS_TABLE");
                 data.AppendChild(ele);
@@ -388,8 +384,7 @@ namespace GISApp
                 // Each new record gets a fresh GUID element, created before any field elements.
                 ele.InnerText = Guid.NewGuid().ToString();
                 data.SelectNodes("DS_TABLE")[index].AppendChild(ele);
-                newds = data.SelectNodes("DS_TABLE")[index];
-                ds = newds;
+                ds = data.SelectNodes("DS_TABLE")[index];
             }
 
             DateTime now = DateTime.Now;
