@@ -765,7 +765,7 @@ namespace GISApp
 
             int cntEntry = 0;
             int cntPicker = 0;
-            int cntSwitch = 0;
+            int cntCheckbox = 0;
             XmlElement tmp;
             for (int tab = 0; tab < tablist.Count; tab++)
             {
@@ -818,7 +818,7 @@ namespace GISApp
                             }
                             if (nodes[field].SelectSingleNode("DATATYPE").InnerText == "boolean")
                             {
-                                tmp.InnerText = checkboxes[cntSwitch++].IsChecked ? "True" : "False";
+                                tmp.InnerText = checkboxes[cntCheckbox++].IsChecked ? "True" : "False";
                             }
                             // For a new record or one from a template, the saved Name becomes the
                             // base for the next automatic number; a template itself is never numbered.
