@@ -22,37 +22,37 @@ namespace GISApp
     {
         public void DeleteElement()
         {
-            // These three values identify what to delete. guid receives the selected element's
-            // massn_guid and is matched against the DS record. massn_guid receives the element's
-            // guid and is matched against the DS_GEO entry.
+            // These three values identify what to delete. massn_guid receives the selected
+            // element's massn_guid and is matched against the DS record. geo_guid receives the
+            // element's guid and is matched against the DS_GEO entry.
             int iType = 0;
-            string guid = "";
             string massn_guid = "";
+            string geo_guid = "";
 
             // Only one of these branches applies, and which one is chosen by the current map
             // state. In any other state iType stays 0 and both guids stay empty.
             if (CustomMap.state == CustomMap.State.STATE_MOVEPIN || CustomMap.state == CustomMap.State.STATE_MOVETEXT)
             {
                 iType = App.customMap.pin_actual.type;
-                guid = App.customMap.pin_actual.massn_guid;
+                massn_guid = App.customMap.pin_actual.massn_guid;
 
-                massn_guid = App.customMap.pin_actual.guid;
+                geo_guid = App.customMap.pin_actual.guid;
             }
 
             if (CustomMap.state == CustomMap.State.STATE_DELETEPOLYGON)
             {
                 iType = App.customMap.polygon_actual.type;
-                guid = App.customMap.polygon_actual.massn_guid;
+                massn_guid = App.customMap.polygon_actual.massn_guid;
 
-                massn_guid = App.customMap.polygon_actual.guid;
+                geo_guid = App.customMap.polygon_actual.guid;
             }
 
             if (CustomMap.state == CustomMap.State.STATE_DELETEPOLYLINE)
             {
                 iType = App.customMap.polyline_actual.type;
-                guid = App.customMap.polyline_actual.massn_guid;
+                massn_guid = App.customMap.polyline_actual.massn_guid;
 
-                massn_guid = App.customMap.polyline_actual.guid;
+                geo_guid = App.customMap.polyline_actual.guid;
             }
 
             // The map element is removed and redrawn before the XML is touched. The guids are
@@ -69,7 +69,7 @@ namespace GISApp
                 {
                     // All DS records of the measure type are scanned. Within each matching record,
                     // only the first DS_GEO with the given guid is handled, because of the break.
-                    if (xnList[i].SelectSingleNode("GUID").InnerText == guid)
+                    if (xnList[i].SelectSingleNode("GUID").InnerText == massn_guid)
                     {
                         if (xnList[i].SelectSingleNode("EINSATZFLAECHE_GEO") != null)
                         {
@@ -78,7 +78,7 @@ namespace GISApp
                             {
                                 for (int j = 0; j < xnList_geo.Count; j++)
                                 {
-                                    if (xnList_geo[j].SelectSingleNode("GUID").InnerText == massn_guid)
+                                    if (xnList_geo[j].SelectSingleNode("GUID").InnerText == geo_guid)
                                     { // loeschen
                                         // An entry that has an ID and is not a template is not
                                         // removed. Instead it gets a DATUM_GELOESCHT timestamp in
