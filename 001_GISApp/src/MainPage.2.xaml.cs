@@ -581,14 +581,13 @@ namespace GISApp
             {
                 var ls = App.customMap.polyline_actual.ShapeCoordinates;
                 IList<Point> points = new List<Point>();
-                foreach (var test in ls)
+                foreach (var pos in ls)
                 {
                     // Longitude and latitude in degrees become rough metres: 111319.49079327358
                     // metres per degree, with longitude further divided by 1.5. For example,
                     // 0.001° of latitude is about 111.3 m, and 0.001° of longitude is about 74.2
                     // m.
-                    Point po = new Point(test.Longitude * 111319.49079327358 / 1.5, test.Latitude * 111319.49079327358);
-                    points.Add(po);
+                    points.Add(new Point(pos.Longitude * 111319.49079327358 / 1.5, pos.Latitude * 111319.49079327358));
                 }
                 // Sums the straight segment lengths between consecutive points. With fewer than
                 // two points, Take(Count - 1) yields nothing, so the length is 0.
@@ -603,12 +602,11 @@ namespace GISApp
                 
                 
                 IList<Point> points = new List<Point>();
-                foreach (var test in ls)
+                foreach (var pos in ls)
                 {
                     // 74212.99386218238 equals 111319.49079327358 / 1.5, the same longitude
                     // scaling the line measurement uses.
-                    Point po = new Point(test.Longitude * 74212.99386218238, test.Latitude * 111319.49079327358);
-                    points.Add(po);
+                    points.Add(new Point(pos.Longitude * 74212.99386218238, pos.Latitude * 111319.49079327358));
                 }
                 // Appending the first point closes the ring, so the perimeter includes the closing
                 // edge and the area sum runs over every edge. An empty list stays empty and both
@@ -624,7 +622,7 @@ namespace GISApp
                 // independent of drawing direction. For example, a 100 m by 100 m square gives
                 // 10000 m², which is shown as 1.0000 ha.
                 double dValue = Math.Abs((from p in points
-                                           select p).Take(points.Count - 1).Select((p, i) => (points[i+1].Y - p.Y) * ((double)(points[i+1].X + p.X))).Sum()/2
+                                           select p).Take(points.Count - 1).Select((p, i) => (points[i+1].Y - p.Y) * (points[i+1].X + p.X)).Sum()/2
                                           );
                 lbInfo1.Text = String.Format("Umfang : {0} m", (int)dLength);
                 // One hectare is 100 m × 100 m, so square metres are divided by 10000.
