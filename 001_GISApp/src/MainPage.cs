@@ -60,28 +60,28 @@ namespace GISApp
 
             
             // One client per source, in a fixed order: the basemap first when there is one, then
-            // the overlays by index. count2 shifts overlay k to slot k + count2.
+            // the overlays by index. layerOffset shifts overlay k to slot k + layerOffset.
             List<HttpClient> httpClient = new List<HttpClient>();
 
-            int count2 = 0;
+            int layerOffset = 0;
 
             if (App.customMap.BasemapTileTemplate != "none")
             {
                 httpClient.Add(new HttpClient());
                 httpClient[0].Timeout = TimeSpan.FromSeconds(10);
                 httpClient[0].DefaultRequestHeaders.Add("User-Agent", ".NET Framework");
-                count2 = 1;
+                layerOffset = 1;
             }
             for (int k = 0; k < App.customMap.LayersTileTemplate.Count; k++)
             {
                 httpClient.Add(new HttpClient());
-                httpClient[k + count2].Timeout = TimeSpan.FromSeconds(10);
-                httpClient[k + count2].DefaultRequestHeaders.Add("User-Agent", ".NET Framework");
+                httpClient[k + layerOffset].Timeout = TimeSpan.FromSeconds(10);
+                httpClient[k + layerOffset].DefaultRequestHeaders.Add("User-Agent", ".NET Framework");
                 if (!string.IsNullOrEmpty(App.customMap.LayersTileTemplate[k].username))
                 {
                     // Basic authentication header built from "username:password" in UTF-8, sent
                     // with every request on this overlay's client.
-                    httpClient[k + count2].DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(App.customMap.LayersTileTemplate[k].username + ":" + App.customMap.LayersTileTemplate[k].password)));
+                    httpClient[k + layerOffset].DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(App.customMap.LayersTileTemplate[k].username + ":" + App.customMap.LayersTileTemplate[k].password)));
                 }
             }
 
@@ -203,7 +203,7 @@ namespace GISApp
                                     {
                                         try
                                         {
-                                            tileData = await httpClient[k + count2].GetByteArrayAsync(url);
+                                            tileData = await httpClient[k + layerOffset].GetByteArrayAsync(url);
                                             break;
                                         }
                                         catch (Exception ex)
@@ -239,7 +239,7 @@ namespace GISApp
 
                         // Each row is keyed by zoom, column and row using the XYZ y value as
                         // computed here, with no flip.
-                        int r = await database.InsertAsync(new tiles()
+                        await database.InsertAsync(new tiles()
                         {
                             zoom_level = zoom,
                             tile_column = x,
