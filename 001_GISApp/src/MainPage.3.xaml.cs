@@ -23,11 +23,9 @@ namespace GISApp
 
             if (!string.IsNullOrEmpty(result))
             {
-                string strSearch = result;
-
                 try
                 {
-                    var approximateLocations = await new Xamarin.Forms.Maps.Geocoder().GetPositionsForAddressAsync(strSearch);
+                    var approximateLocations = await new Xamarin.Forms.Maps.Geocoder().GetPositionsForAddressAsync(result);
 
                     // Only the first geocoder match is used; the map centres on it with a 1 km
                     // radius.
@@ -469,9 +467,9 @@ namespace GISApp
                                         Device.BeginInvokeOnMainThread(async () =>
                                         {
                                             // showCacheRegion advances the shared count and proc
-                                            // fields that the progress timer in InputStamm reads;
-                                            // it ends when all tiles are stored, on cancel or on a
-                                            // failed download, and leaves cancel set.
+                                            // fields that the progress timer in ShowCacheProgress
+                                            // reads; it ends when all tiles are stored, on cancel or
+                                            // on a failed download, and leaves cancel set.
                                             await showCacheRegion();
 
                                             // Success is judged only by proc having reached count;
@@ -498,7 +496,7 @@ namespace GISApp
 
                                     // Pushes the progress page and waits until it closes, through
                                     // its cancel button or when the download ends.
-                                    await InputStamm(App.mainPage.Navigation, Title, cachename);
+                                    await ShowCacheProgress(App.mainPage.Navigation, Title, cachename);
                                 }
                             }
                         }
@@ -507,7 +505,7 @@ namespace GISApp
             }
         }
 
-        public static Task<List<string>> InputStamm(INavigation navigation, string title, string cachename)
+        public static Task<List<string>> ShowCacheProgress(INavigation navigation, string title, string cachename)
         {
             TaskCompletionSource<List<string>> tcs = new TaskCompletionSource<List<string>>();
 
@@ -551,7 +549,7 @@ namespace GISApp
                 return true;
             });
 
-            var btnOk = new Button
+            var btnCancel = new Button
             {
                 Text = "Abbrechen",
                 WidthRequest = 180,
@@ -562,7 +560,7 @@ namespace GISApp
             };
             // Only a confirmed cancel sets the flag that stops both the download loop and this
             // page's timer; the page is popped before the flag is set.
-            btnOk.Clicked += async (s, e) =>
+            btnCancel.Clicked += async (s, e) =>
             {
                 if (await Acr.UserDialogs.UserDialogs.Instance.ConfirmAsync("Abbrechen?", null, "Ok", "Abbrechen") == true)
                 {
@@ -577,10 +575,10 @@ namespace GISApp
                     tcs.TrySetResult(result);
                 }
             };
-            var btnCancel = new BoxView { HeightRequest = 20 };
+            var platzhalter1 = new BoxView { HeightRequest = 20 };
 
-            var lbl5 = new BoxView { HeightRequest = 20 };
-            var lbl6 = new BoxView { HeightRequest = 50 }; // Platzhalter unten
+            var platzhalter2 = new BoxView { HeightRequest = 20 };
+            var platzhalter3 = new BoxView { HeightRequest = 50 }; // Platzhalter unten
             var layout = new StackLayout
             {
                 Padding = new Thickness(10, 40, 10, 0),
@@ -588,14 +586,14 @@ namespace GISApp
                 HorizontalOptions = LayoutOptions.CenterAndExpand,
                 Orientation = StackOrientation.Vertical,
                 Children = {
-                    lbl1,btnCancel,
+                    lbl1,platzhalter1,
                     lbl2,
                     lbl4,
-                    lbl5,
+                    platzhalter2,
                     lblProgressCount,
                     progressBar,
-                    lbl6,
-                    btnOk
+                    platzhalter3,
+                    btnCancel
                 }
             };
             var contentPage = new ContentPage { Content = layout };
