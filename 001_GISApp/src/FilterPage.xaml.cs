@@ -28,14 +28,14 @@ namespace GISApp
         {
             InitializeComponent();
 
-            var addbutton = new ToolbarItem
+            var savebutton = new ToolbarItem
             {
                 Order = ToolbarItemOrder.Primary,
                 IconImageSource = ImageSource.FromFile("Save.png"),
                 Priority = 0,
                 Command = cmdSpeichern
             };
-            this.ToolbarItems.Add(addbutton);
+            this.ToolbarItems.Add(savebutton);
 
             // The status view is one shared instance from App. It is placed here and later cast
             // back to StatusView when saving.
@@ -45,8 +45,7 @@ namespace GISApp
             // The measure config is selected by position among the CONFIG children, so type must
             // be a valid child index.
             config = App.configdoc.SelectSingleNode("WFP").SelectSingleNode("CONFIG").ChildNodes[type];
-            XmlNode t = config.SelectSingleNode("NAME");
-            Title = "Filter: " + t.InnerText;
+            Title = "Filter: " + config.SelectSingleNode("NAME").InnerText;
             // tablist combines the TAB and TAB_TABLE nodes of this measure type. Only TAB nodes
             // are read below, both here and when saving.
             tablist = App.configdoc.SelectNodes("WFP/CONFIG/"+App.GetMassnahmeName(type) + "/TAB | WFP/CONFIG/" + App.configdoc.SelectSingleNode("WFP").SelectSingleNode("CONFIG").ChildNodes[type].Name + "/TAB_TABLE");
@@ -72,37 +71,37 @@ namespace GISApp
             {
                 if (tablist[tabindex].Name == "TAB")
                 {
-                    XmlNodeList y = tablist[tabindex].SelectNodes("FIELD");
+                    XmlNodeList fieldlist = tablist[tabindex].SelectNodes("FIELD");
 
-                    for (int j = 0; j < y.Count; j++)
+                    for (int j = 0; j < fieldlist.Count; j++)
                     {
                         // Only fields whose FILTER element is present and equal to "1" get a
                         // filter row. The save loop applies the same test, so the two stay in
                         // step.
-                        if (y[j].SelectSingleNode("FILTER") != null)
+                        if (fieldlist[j].SelectSingleNode("FILTER") != null)
                         {
-                            if (y[j].SelectSingleNode("FILTER").InnerText == "1")
+                            if (fieldlist[j].SelectSingleNode("FILTER").InnerText == "1")
                             {
                                 // A filterable field without FILTER_VALUE gets the default "aus;;"
                                 // added to the shared config document. It reaches the file only
                                 // when the page is saved.
-                                if (y[j].SelectSingleNode("FILTER_VALUE") == null)
+                                if (fieldlist[j].SelectSingleNode("FILTER_VALUE") == null)
                                 {
                                     XmlElement fValue = App.configdoc.CreateElement("FILTER_VALUE");
                                     fValue.InnerText = "aus;;";
-                                    y[j].AppendChild(fValue);
+                                    fieldlist[j].AppendChild(fValue);
                                 }
 
                                 // FILTER_VALUE always has the form "operator;value1;value2", for
                                 // example "von-bis;5;10" or "größer;5;". The default "aus;;" also
                                 // splits into three parts, so filtersettings[1] and [2] can be
                                 // read without a length check.
-                                string[] filtersettings = y[j].SelectSingleNode("FILTER_VALUE").InnerText.Split(';'); // Vergleichsmethode (aus/ein/von-bis/größer/kleiner/gleich) GETRENNT von Wert(e)
+                                string[] filtersettings = fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText.Split(';'); // Vergleichsmethode (aus/ein/von-bis/größer/kleiner/gleich) GETRENNT von Wert(e)
 
                                 clsDataField dataField = new clsDataField();
-                                dataField.NAME = y[j].SelectSingleNode("NAME").InnerText;
-                                dataField.DATATYPE = y[j].SelectSingleNode("DATATYPE").InnerText;
-                                if (y[j].SelectSingleNode("CAPTION") != null) dataField.CAPTION = y[j].SelectSingleNode("CAPTION").InnerText;
+                                dataField.NAME = fieldlist[j].SelectSingleNode("NAME").InnerText;
+                                dataField.DATATYPE = fieldlist[j].SelectSingleNode("DATATYPE").InnerText;
+                                if (fieldlist[j].SelectSingleNode("CAPTION") != null) dataField.CAPTION = fieldlist[j].SelectSingleNode("CAPTION").InnerText;
 
                                 // Filterfeld beginnt hier
                                 StackLayout fs = new StackLayout { Orientation = StackOrientation.Horizontal, BackgroundColor = Color.White };
@@ -388,43 +387,43 @@ namespace GISApp
                         {
                             if (tablist[tabindex].Name == "TAB")
                             {
-                                XmlNodeList y = tablist[tabindex].SelectNodes("FIELD");
+                                XmlNodeList fieldlist = tablist[tabindex].SelectNodes("FIELD");
 
-                                for (int j = 0; j < y.Count; j++)
+                                for (int j = 0; j < fieldlist.Count; j++)
                                 {
-                                    if (y[j].SelectSingleNode("FILTER") != null && y[j].SelectSingleNode("FILTER").InnerText == "1")
+                                    if (fieldlist[j].SelectSingleNode("FILTER") != null && fieldlist[j].SelectSingleNode("FILTER").InnerText == "1")
                                     {
                                         // Each picker is tied to its config field and its value
                                         // controls only by the field NAME. Two filter fields with
                                         // the same NAME would therefore share and overwrite each
                                         // other's values.
-                                        if (xpicker.Name == y[j].SelectSingleNode("NAME").InnerText)
+                                        if (xpicker.Name == fieldlist[j].SelectSingleNode("NAME").InnerText)
                                         {
                                             // The field is first reset to "aus;;". It is only
                                             // overwritten below when the picker holds an active
                                             // operator, so a field switched to "aus" is stored as
                                             // "aus;;".
-                                            y[j].SelectSingleNode("FILTER_VALUE").InnerText = "aus;;";
-                                            if (y[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("varchar") && ((string)xpicker.SelectedItem) == "ein")
+                                            fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText = "aus;;";
+                                            if (fieldlist[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("varchar") && ((string)xpicker.SelectedItem) == "ein")
                                             {
                                                 // The last entry with a matching Name wins. With
                                                 // unique field names there is exactly one.
                                                 foreach (MyEntry xentry1 in entries1)
                                                 {
                                                     if (xentry1.Name == xpicker.Name)
-                                                        y[j].SelectSingleNode("FILTER_VALUE").InnerText = "ein;" + xentry1.Text+";";
+                                                        fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText = "ein;" + xentry1.Text+";";
                                                 }
                                             }
 
-                                            if (y[j].SelectSingleNode("DATATYPE").InnerText=="boolean" && ((string)xpicker.SelectedItem) == "ein")
+                                            if (fieldlist[j].SelectSingleNode("DATATYPE").InnerText=="boolean" && ((string)xpicker.SelectedItem) == "ein")
                                             {
                                                 foreach (MyCheckBox xcheckbox in checkboxes)
                                                 {
                                                     if (xcheckbox.Name == xpicker.Name)
-                                                        y[j].SelectSingleNode("FILTER_VALUE").InnerText = "ein;" + (xcheckbox.IsChecked ? "True" : "False") + ";";
+                                                        fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText = "ein;" + (xcheckbox.IsChecked ? "True" : "False") + ";";
                                                 }
                                             }
-                                            if (y[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("numeric") && ((string)xpicker.SelectedItem) != "aus")
+                                            if (fieldlist[j].SelectSingleNode("DATATYPE").InnerText.StartsWith("numeric") && ((string)xpicker.SelectedItem) != "aus")
                                             {
                                                 foreach (MyEntry xentry1 in entries1)
                                                 {
@@ -435,18 +434,18 @@ namespace GISApp
                                                         // 10 gives "von-bis;5;10". Single-value operators
                                                         // give "größer;5;" because the handler emptied
                                                         // entry2.
-                                                        y[j].SelectSingleNode("FILTER_VALUE").InnerText = ((string)xpicker.SelectedItem) + ";" + xentry1.Text + ";";
+                                                        fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText = ((string)xpicker.SelectedItem) + ";" + xentry1.Text + ";";
 
                                                         foreach (MyEntry xentry2 in entries2)
                                                         {
                                                             if (xentry2.Name == xpicker.Name)
-                                                                y[j].SelectSingleNode("FILTER_VALUE").InnerText += xentry2.Text;
+                                                                fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText += xentry2.Text;
                                                         }
                                                     }
                                                 }
                                             }
 
-                                            if (y[j].SelectSingleNode("DATATYPE").InnerText == "datetime" && ((string)xpicker.SelectedItem) != "aus")
+                                            if (fieldlist[j].SelectSingleNode("DATATYPE").InnerText == "datetime" && ((string)xpicker.SelectedItem) != "aus")
                                             {
                                                 foreach (MyDatePicker xdate1 in datepickers1)
                                                 {
@@ -456,12 +455,12 @@ namespace GISApp
                                                         // (not its "dd.MM.yyyy" display format). On load it
                                                         // is read back through App.ConvertStringToDate, so
                                                         // both sides must agree on that format.
-                                                        y[j].SelectSingleNode("FILTER_VALUE").InnerText = ((string)xpicker.SelectedItem) + ";" + xdate1.Text + ";";
+                                                        fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText = ((string)xpicker.SelectedItem) + ";" + xdate1.Text + ";";
 
                                                         foreach (MyDatePicker xdate2 in datepickers2)
                                                         {
                                                             if (xdate2.Name == xpicker.Name)
-                                                                y[j].SelectSingleNode("FILTER_VALUE").InnerText += xdate2.Text;
+                                                                fieldlist[j].SelectSingleNode("FILTER_VALUE").InnerText += xdate2.Text;
                                                         }
                                                     }
                                                 }
