@@ -18,14 +18,14 @@ namespace GISApp
         public SuchePage(clsDataField field, MyEntry entry)
         {
             this.InitializeComponent();
-            ToolbarItem tbShowPicker = new ToolbarItem()
+            ToolbarItem tbLoeschen = new ToolbarItem()
             {
                 Order = ToolbarItemOrder.Secondary,
                 Text = "Löschen",
                 Priority = 0,
                 Command = cmdDelete,
             };
-            this.ToolbarItems.Add(tbShowPicker);
+            this.ToolbarItems.Add(tbLoeschen);
 
 
             viewStatus.Content = App.viewStatus;
@@ -196,8 +196,7 @@ namespace GISApp
 
         private void entrySuche_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string suchtext = entrySuche.Text;
-            Init(suchtext);
+            Init(entrySuche.Text);
         }
         private async void labelTap_Tapped(object sender, System.EventArgs e)
         {
