@@ -98,18 +98,18 @@ namespace GISApp.Droid
             List<DatabaseItem> files = new List<DatabaseItem>();
             // The mask is passed to GetFiles as a search pattern such as "*.db", so an empty
             // directory yields an empty list.
-            foreach (var filename in directory.GetFiles(mask))
+            foreach (var file in directory.GetFiles(mask))
             {
-                DateTime cdate = filename.CreationTime;
+                DateTime cdate = file.CreationTime;
                 // DATETIME is a display string in day.month.year hour:minute:second order, for
                 // example "05.03.2024 09:07:02". Sorting needs the DateTime field, not this
                 // string.
                 files.Add(new DatabaseItem
                 {
-                    FILENAME = filename.Name,
+                    FILENAME = file.Name,
                     DATETIME = string.Format("{0,2:00}.{1,2:00}.{2,4:0000} {3,2:00}:{4,2:00}:{5,2:00}", cdate.Day, cdate.Month, cdate.Year, cdate.Hour, cdate.Minute, cdate.Second),
                     DateTime = cdate,
-                    LENGTH=string.Format("{0:0.0}", (float)(filename.Length / 1024.0f / 1024.0f))
+                    LENGTH=string.Format("{0:0.0}", file.Length / 1024.0f / 1024.0f)
 
                 });
             }
@@ -125,8 +125,7 @@ namespace GISApp.Droid
 
             Directory.CreateDirectory(System.IO.Path.Combine(external[0].AbsolutePath, dir));
             string path = System.IO.Path.Combine(external[0].AbsolutePath, dir, filename);
-            string text = File.ReadAllText(path, System.Text.Encoding.UTF8);
-            return text;
+            return File.ReadAllText(path, System.Text.Encoding.UTF8);
         }
 
         public void SaveTextLines(string dir, string filename, string[] lines)
@@ -144,8 +143,7 @@ namespace GISApp.Droid
 
             Directory.CreateDirectory(System.IO.Path.Combine(external[0].AbsolutePath, dir));
             string path = System.IO.Path.Combine(external[0].AbsolutePath, dir, filename);
-            string[] lines = File.ReadAllLines(path, System.Text.Encoding.UTF8);
-            return lines;
+            return File.ReadAllLines(path, System.Text.Encoding.UTF8);
         }
 
         public string GetWms()
