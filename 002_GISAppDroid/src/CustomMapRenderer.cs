@@ -1165,19 +1165,17 @@ namespace GISApp.Droid
             float textSize = textSizeinSp * Android.App.Application.Context.Resources.DisplayMetrics.Density;
             textPaint.TextSize = textSize;
             textPaint.SetTypeface(Typeface.Create(Typeface.SansSerif, TypefaceStyle.Bold));
-            float textHeight = textPaint.MeasureText(text);
-            float textWidth = textPaint.TextSize * 1.5f;
-            int width = (int)textHeight;
-            int height = (int)textWidth;
+            float textWidth = textPaint.MeasureText(text);
+            float textHeight = textPaint.TextSize * 1.5f;
+            int width = (int)textWidth;
+            int height = (int)textHeight;
             Android.Graphics.Bitmap bitmap = Android.Graphics.Bitmap.CreateBitmap(width, height, Android.Graphics.Bitmap.Config.Argb8888);
             Canvas canvas = new Canvas(bitmap);
             canvas.Translate(0, height);
             if (marked)
                 canvas.DrawColor(Android.Graphics.Color.Red);
             canvas.DrawText(text, 0, -1f * textSize / 3f, textPaint);
-            BitmapDescriptor textBitMap = BitmapDescriptorFactory.FromBitmap(bitmap);
-
-            return textBitMap;
+            return BitmapDescriptorFactory.FromBitmap(bitmap);
         }
         public void CustomMap_MapClick(object sender, EventArgs e)
         {
