@@ -1274,23 +1274,23 @@ namespace GISApp.Droid
                        }
                    );
             CustomMap.clsPolyline poly = null;
-            foreach (CustomMap.clsPolyline polygon_ in customMap.polylines)
+            foreach (CustomMap.clsPolyline polyline_ in customMap.polylines)
             {
-                if (polygon_.guid == guid)
+                if (polyline_.guid == guid)
                 {
-                    poly = polygon_;
+                    poly = polyline_;
                 }
             }
             if (poly == null)
             {
                 poly = customMap.polyline_actual;
             }
-            Polyline mypolygon = null;
+            Polyline mypolyline = null;
             foreach (Polyline poly2 in polylines)
             {
                 if ((string)poly2.Tag == guid)
                 {
-                    mypolygon = poly2;
+                    mypolyline = poly2;
                 }
             }
 
@@ -1306,9 +1306,9 @@ namespace GISApp.Droid
                     points.Add(new LatLng(mymarker.Position.Latitude, mymarker.Position.Longitude));
                 }
             }
-            if (mypolygon != null)
+            if (mypolyline != null)
             {
-                mypolygon.Points = points;
+                mypolyline.Points = points;
             }
         }
 
