@@ -376,7 +376,7 @@ namespace GISApp.Droid
                         {
                             CustomMap.state = CustomMap.State.Pin;
                             var save_foto_pin = customMap.fotoPin;
-                            var save_weiter_pin = customMap.symbolPin;
+                            var save_symbol_pin = customMap.symbolPin;
                             var save_text_pin = customMap.textPin;
                             var save_tooltip = customMap.tooltipPin;
 
@@ -393,7 +393,7 @@ namespace GISApp.Droid
                             CustomMap.state = state;
                             AddBeschreibungPin(customMap.pin_actual);
                             customMap.fotoPin = save_foto_pin;
-                            customMap.symbolPin = save_weiter_pin;
+                            customMap.symbolPin = save_symbol_pin;
                             customMap.textPin = save_text_pin;
                             customMap.tooltipPin = save_tooltip;
                         }
