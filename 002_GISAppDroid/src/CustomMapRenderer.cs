@@ -795,9 +795,9 @@ namespace GISApp.Droid
                             if (pin.guid == (string)selectedPin.Tag)
                             {
                                 CustomMap.clsPin mypin = customMap.pins.Find(
-                                delegate (CustomMap.clsPin pins)
+                                delegate (CustomMap.clsPin p)
                                 {
-                                    return pins == pin;
+                                    return p == pin;
                                 }
                                 );
                                 customMap.pin_actual = mypin;
@@ -809,9 +809,9 @@ namespace GISApp.Droid
                             if (pin.guid == (string)selectedPin.Tag)
                             {
                                 CustomMap.clsPin mypin = customMap.texts.Find(
-                                delegate (CustomMap.clsPin pins)
+                                delegate (CustomMap.clsPin p)
                                 {
-                                    return pins == pin;
+                                    return p == pin;
                                 }
                                 );
                                 customMap.pin_actual = mypin;
@@ -838,9 +838,9 @@ namespace GISApp.Droid
                                             if (pin.guid == (string)selectedPin.Tag)
                                             {
                                                 CustomMap.clsPin mypin = customMap.pins.Find(
-                                                    delegate (CustomMap.clsPin pins)
+                                                    delegate (CustomMap.clsPin p)
                                                     {
-                                                        return pins == pin;
+                                                        return p == pin;
                                                     }
                                                     );
                                                 customMap.pin_actual = mypin;
@@ -1316,12 +1316,12 @@ namespace GISApp.Droid
         {
             if (CustomMap.state == CustomMap.State.PinMove && selectedPin != null)
             {
-                foreach (Marker pins_ in pins)
+                foreach (Marker mark in pins)
                 {
-                    if (pins_.Snippet == (string)selectedPin.Tag)
+                    if (mark.Snippet == (string)selectedPin.Tag)
                     {
-                        pins.Remove(pins_);
-                        pins_.Remove();
+                        pins.Remove(mark);
+                        mark.Remove();
                         break;
                     }
                 }
