@@ -230,7 +230,7 @@ namespace GISApp.Droid
 
                         if (DependencyService.Get<IInterfaceMethods>().FileExists("Cache", (string)Xamarin.Forms.Application.Current.Properties["MapCacheName"] + ".db3") == true)
                         {
-                            tileoverlayoptions.InvokeTileProvider(new CustomTileProvider(customMap.BasemapTileTemplate, null, null, "false", (string)Xamarin.Forms.Application.Current.Properties["MapCacheName"] + ".db3", 100, 17));
+                            tileoverlayoptions.InvokeTileProvider(new CustomTileProvider(customMap.BasemapTileTemplate, null, null, "false", (string)Xamarin.Forms.Application.Current.Properties["MapCacheName"] + ".db3", 100, App.MaxCacheZoom));
                             tileoverlayoptions.InvokeZIndex(0);
                             tileoverlayoptions.InvokeFadeIn(false);
                             groundOverlay = NativeMap.AddTileOverlay(tileoverlayoptions);
