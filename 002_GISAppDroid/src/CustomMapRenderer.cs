@@ -668,8 +668,7 @@ namespace GISApp.Droid
 
         private void NativeMap_InfoWindowClick(object sender, GoogleMap.InfoWindowClickEventArgs e)
         {
-            GoogleMap.MarkerClickEventArgs args = new GoogleMap.MarkerClickEventArgs(false, e.Marker);
-            NativeMap_MarkerClick(sender, args);
+            NativeMap_MarkerClick(sender, new GoogleMap.MarkerClickEventArgs(false, e.Marker));
         }
 
         private async void NativeMap_MarkerClick(object sender, GoogleMap.MarkerClickEventArgs e)
@@ -876,8 +875,7 @@ namespace GISApp.Droid
                             {
                                 if ((string)polygon.Tag == (string)selectedPin.Tag)
                                 {
-                                    GoogleMap.PolygonClickEventArgs arg = new GoogleMap.PolygonClickEventArgs(polygon);
-                                    NativeMap_PolygonClick(sender, arg);
+                                    NativeMap_PolygonClick(sender, new GoogleMap.PolygonClickEventArgs(polygon));
                                     selectedPin = null;
                                     return;
                                 }
@@ -890,8 +888,7 @@ namespace GISApp.Droid
                             {
                                 if ((string)polyline.Tag == (string)selectedPin.Tag)
                                 {
-                                    GoogleMap.PolylineClickEventArgs arg = new GoogleMap.PolylineClickEventArgs(polyline);
-                                    NativeMap_PolylineClick(sender, arg);
+                                    NativeMap_PolylineClick(sender, new GoogleMap.PolylineClickEventArgs(polyline));
                                     selectedPin = null;
                                     return;
                                 }
