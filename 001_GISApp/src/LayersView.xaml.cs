@@ -88,9 +88,9 @@ namespace GISApp {
                 mic.Clicked += (s, e) => {
                     MyImageCheckBox mic1 = (MyImageCheckBox)s;
                     mic1.CheckedChange ();
-                    // iRow here is the category index i passed to the constructor, not the grid
+                    // iIndex here is the category index i passed to the constructor, not the grid
                     // row, so it indexes showtype directly.
-                    App.customMap.showtype [mic1.iRow] = mic1.IsChecked;
+                    App.customMap.showtype [mic1.iIndex] = mic1.IsChecked;
                     App.customMap.DoRefreshElements ();
                 	Hide ();
                 };
@@ -124,22 +124,22 @@ namespace GISApp {
             MyImageCheckBox mic = (MyImageCheckBox)sender;
 
             mic.CheckedChange();
-            // mic.iRow holds the index into App.layers, which is not the grid row: inactive layers
+            // mic.iIndex holds the index into App.layers, which is not the grid row: inactive layers
             // are skipped in the grid but keep their index.
-            string url      = App.layers [mic.iRow].Attributes  ["url"].Value;
-            int    opacity  = App.ConvertToInt(App.layers [mic.iRow].Attributes ["opacity"].Value);
-            string username = App.layers [mic.iRow].Attributes  ["username"].Value;
-            string password = App.layers [mic.iRow].Attributes  ["password"].Value;
-            string invertax = App.layers [mic.iRow].Attributes  ["invertaxis"].Value;
+            string url      = App.layers [mic.iIndex].Attributes  ["url"].Value;
+            int    opacity  = App.ConvertToInt(App.layers [mic.iIndex].Attributes ["opacity"].Value);
+            string username = App.layers [mic.iIndex].Attributes  ["username"].Value;
+            string password = App.layers [mic.iIndex].Attributes  ["password"].Value;
+            string invertax = App.layers [mic.iIndex].Attributes  ["invertaxis"].Value;
 
             if (mic.IsChecked) {
                 // Map layer ids are offset by one from the index into App.layers, so index 0
                 // becomes id 1. Adding and removing use the same offset, which keeps them paired.
-                App.customMap.AddLayer(mic.iRow + 1, url, opacity, username, password, invertax);
-                App.layers [mic.iRow].Attributes ["checked"].Value = "true";
+                App.customMap.AddLayer(mic.iIndex + 1, url, opacity, username, password, invertax);
+                App.layers [mic.iIndex].Attributes ["checked"].Value = "true";
             } else {
-                App.customMap.RemoveLayer(mic.iRow + 1);
-                App.layers [mic.iRow].Attributes ["checked"].Value = "false";
+                App.customMap.RemoveLayer(mic.iIndex + 1);
+                App.layers [mic.iIndex].Attributes ["checked"].Value = "false";
             }
             // The checked state is written back into the layers document and saved right away, so
             // the next Init restores the same boxes.

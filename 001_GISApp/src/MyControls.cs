@@ -80,17 +80,17 @@ namespace GISApp
     }
 
     /// <summary>
-    /// Check box of the layer menu drawn as an image button; iRow is the layer or category index
+    /// Check box of the layer menu drawn as an image button; iIndex is the layer or category index
     /// it stands for. Clicked only reports the tap, CheckedChange flips the state.
     /// </summary>
     public class MyImageCheckBox : ImageButton
     {
         public bool IsChecked { get; private set; }
-        public int iRow { get; }
+        public int iIndex { get; }
 
-        public MyImageCheckBox(bool isChecked, int row)
+        public MyImageCheckBox(bool isChecked, int index)
         {
-            iRow = row;
+            iIndex = index;
             IsChecked = isChecked;
             Source = IsChecked ? "CheckOn.png" : "CheckOff.png";
         }
