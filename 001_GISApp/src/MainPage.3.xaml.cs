@@ -466,11 +466,11 @@ namespace GISApp
                                     {
                                         Device.BeginInvokeOnMainThread(async () =>
                                         {
-                                            // showCacheRegion advances the shared count and proc
+                                            // DownloadTiles advances the shared count and proc
                                             // fields that the progress timer in ShowCacheProgress
                                             // reads; it ends when all tiles are stored, on cancel or
                                             // on a failed download, and leaves cancel set.
-                                            await showCacheRegion();
+                                            await DownloadTiles();
 
                                             // Success is judged only by proc having reached count;
                                             // a run left by cancel or after an error leaves them

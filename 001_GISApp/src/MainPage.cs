@@ -20,7 +20,7 @@ namespace GISApp
 		/// fails after its retries stops the run and deletes the cache file; cancel is always left
 		/// true on exit.
 		/// </summary>
-		private async Task showCacheRegion()
+		private async Task DownloadTiles()
         {
             var database = new SQLiteAsyncConnection(DependencyService.Get<IInterfaceMethods>().GetExportPath("Cache", cachename + ".db3"));
             await database.CreateTableAsync<tiles>();
@@ -45,7 +45,7 @@ namespace GISApp
             // First pass counts the tiles so progress can be reported as proc against count; it
             // must use the same tile ranges as the download loop below.
             count = 0;
-            for (int zoom = 0; zoom < 18; zoom++)
+            for (int zoom = 0; zoom <= App.MaxCacheZoom; zoom++)
             {
                 // Standard Web Mercator tile index. For example, at zoom 1, w1 = -90 gives
                 // floor(90 / 360 * 2) = 0. North gives the lower row number, so y0 <= y1.
@@ -86,7 +86,7 @@ namespace GISApp
             }
 
             proc = 0;
-            for (int zoom = 0; zoom < 18; zoom++)
+            for (int zoom = 0; zoom <= App.MaxCacheZoom; zoom++)
             {
                 int x0 = (int)Math.Floor((w1 + 180) / 360 * Math.Pow(2, zoom));
                 int y0 = (int)Math.Floor((1 - Math.Log(Math.Tan((Math.PI / 180) * n1) + 1 / Math.Cos((Math.PI / 180) * n1)) / Math.PI) / 2 * Math.Pow(2, zoom));

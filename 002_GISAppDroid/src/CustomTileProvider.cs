@@ -32,7 +32,7 @@ namespace GISApp.Droid
             this.opacity = opacity;
             this.maxzoom = maxzoom;
 
-            // The same client settings as the cache download (MainPage.showCacheRegion).
+            // The same client settings as the cache download (MainPage.DownloadTiles).
             httpClient.Timeout = TimeSpan.FromSeconds(10);
             httpClient.DefaultRequestHeaders.Add("User-Agent", ".NET Framework");
             if (!string.IsNullOrEmpty(username))
