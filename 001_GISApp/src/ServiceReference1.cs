@@ -1,4 +1,4 @@
-// Stands for the generated WCF service reference "ServiceReference1" of the FMP service: the four calls App.2 makes (SOAP, tempuri.org).
+// Stands for the generated WCF service reference "ServiceReference1" of the FMP service: the four calls App makes (SOAP, tempuri.org).
 using System.ServiceModel;
 
 namespace ServiceReference1

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GISApp.Tests
 {
-    // The numbering and the yyyyMMdd/number conversions of App.2 and App.3; they need no running app.
+    // The numbering and the yyyyMMdd/number conversions of App; they need no running app.
     public class RegelTests
     {
         [Theory]
