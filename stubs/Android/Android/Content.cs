@@ -43,7 +43,7 @@ namespace Android.Content.Res
 {
     public class AssetManager
     {
-        // The build copies 002_GISAppDroid/Assets next to the app's assemblies.
+        // The build copies GISApp.Droid/Assets next to the app's assemblies.
         public Stream Open(string fileName) => File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Assets", fileName));
     }
 
